@@ -1,0 +1,102 @@
+namespace FendaVia.Influx.ICM.Configuration
+{
+    using System;
+    using FendaVia.Em2s;
+    using FendaVia.ICM;
+    using FendaVia.Influx.Configuration;
+    using FendaVia.Influx.ICM.Entities;
+    using FendaVia.Influx.Spatial;
+
+    using ICMNode = FendaVia.ICM.Entities.Node;
+    using NodeType = FendaVia.ICM.Entities.NodeType;
+
+    /// <summary>
+    /// Adds coordinate and location syncing and node type mapping to the base converter's property
+    /// copying for network nodes.
+    /// </summary>
+    internal class ICMNodeConverter<TICMNode, TInfluxNode>
+        : ICMObjectConverter<TICMNode, TInfluxNode>
+        where TICMNode : ICMNode
+        where TInfluxNode : Entities.ICMNode
+    {
+        private readonly ProjectionSystem projection;
+
+        protected ICMNodeConverter(ICMModel model, ICMProject project, ProjectionSystem projection)
+            : base(model, project)
+        {
+            this.projection = projection;
+        }
+
+        public static new ICMNodeConverter<TICMNode, TInfluxNode> Create(ICMModel model, ICMProject project, ProjectionSystem projection)
+        {
+            return new ICMNodeConverter<TICMNode, TInfluxNode>(model, project, projection);
+        }
+
+        public override bool ProcessEntity(IConfigurationImportContext context, TICMNode icm, TInfluxNode entity)
+        {
+            // Keeps the base result so a change found there still marks the entity for update.
+            bool result = base.ProcessEntity(context, icm, entity);
+
+            // Comparing against a nullable coordinate is true when the source has no value, and
+            // then .Value below throws InvalidOperationException.
+            if (entity.CoordinateX != icm.CoordinateX || entity.CoordinateY != icm.CoordinateY)
+            {
+                entity.CoordinateX = icm.CoordinateX.Value;
+                entity.CoordinateY = icm.CoordinateY.Value;
+                result = true;
+            }
+
+            // Without a projection the raw X and Y pass through unchanged as longitude and
+            // latitude.
+            double longitude = entity.CoordinateX;
+            double latitude = entity.CoordinateY;
+            if (projection != null)
+            {
+                var location = (Location)this.projection.ConvertToWgs(entity.CoordinateX, entity.CoordinateY);
+                longitude = location.Longitude;
+                latitude = location.Latitude;
+            }
+
+            var node = new Location(latitude, longitude);
+            // Exact double comparison, so any reprojection difference, however small, counts as a
+            // change and triggers an update.
+            if (entity.Location == null || (entity.Location.Latitude != node.Latitude || entity.Location.Longitude != node.Longitude))
+            {
+                if (entity.Location == null)
+                {
+                    entity.Location = node;
+                }
+                else
+                {
+                    // Updates the existing Location in place rather than replacing it.
+                    entity.Location.Latitude = node.Latitude;
+                    entity.Location.Longitude = node.Longitude;
+                }
+
+                result = true;
+            }
+
+            // The type is written on every call but never sets the result flag, so a type change
+            // alone does not trigger an update. Unmapped node types throw NotSupportedException.
+            switch (icm.Type)
+            {
+                case NodeType.Manhole:
+                    entity.Type = Entities.TypeNode.MANHOLE;
+                    break;
+                case NodeType.Outfall:
+                    entity.Type = Entities.TypeNode.OUTFALL;
+                    break;
+                case NodeType.Pond:
+                    entity.Type = Entities.TypeNode.POND;
+                    break;
+                case NodeType.Storage:
+                    entity.Type = Entities.TypeNode.STORAGE;
+                    break;
+                default:
+                    throw new NotSupportedException();
+            }
+
+            return result;
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+using System.ComponentModel.DataAnnotations;
+
+using FendaVia.Em2s;
+using FendaVia.Em2s.Configuration;
+using FendaVia.Em2s.TimeSeries;
+using FendaVia.Influx.Entities;
+using FendaVia.Influx.Query;
+
+namespace FendaVia.Influx.ICM.Entities
+{
+	/// <summary>
+	/// Pond adds no members and behaves exactly like ICMNode.
+	/// </summary>
+	[DataContract(Namespace = "http://schemas.fendavia.example/influx/icm/1.0.0")]
+	[LocalizableDisplayName(typeof(ICMResources), "Pond")]
+	public class Pond : ICMNode
+	{
+	}
+}
