@@ -1,5 +1,4 @@
 using FendaVia.Influx.ICM.Entities;
-using FendaVia.Influx.ICM.Services;
 using System.Diagnostics.CodeAnalysis;
 using Lordetro.Em2s.Configuration.Services;
 using FendaVia.Em2s;

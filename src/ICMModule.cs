@@ -11,7 +11,6 @@ using FendaVia.Em2s.Execution;
 using FendaVia.Em2s.Configuration;
 using Lordetro.Em2s.Application.BuildingBlocks.Modularity;
 using Lordetro.Em2s.Application.Configurator;
-using FendaVia.Influx.Em2sExtensions.Hierarchies;
 using FendaVia.Influx.Module;
 using FendaVia.Influx.Model.Hydraulic;
 

@@ -2,7 +2,6 @@ using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.Entities;
-using FendaVia.Influx.Query;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
-using FendaVia.Em2s.Core.Utils;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.Entities;
 
@@ -290,7 +289,7 @@ namespace FendaVia.Influx.ICM.Entities
         /// <value><c>true</c> if save volume results; otherwise, <c>false</c>.</value>
         [DataMember]
         [ConfigurationPersistable]
-        [LocalizableDisplayName(typeof(ICMResources), nameof(SaveVolume))]
+        [LocalizableDisplayName(typeof(ICMResources), nameof(ICMResources.SaveVolume))]
         public bool SaveVolumeResults { get; set; }
 
         /// <summary>

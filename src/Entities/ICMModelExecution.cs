@@ -2,15 +2,11 @@ using Newtonsoft.Json;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
-using FendaVia.Em2s.Threading;
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
-using FendaVia.Influx.Api;
 using FendaVia.Influx.Entities;
 using FendaVia.Influx.Execution;
-using FendaVia.Influx.Query;
-using FendaVia.Influx.Quantities;
 using FendaVia.Influx.Runtime.Client;
 
 namespace FendaVia.Influx.ICM.Entities

@@ -1,14 +1,9 @@
 using Newtonsoft.Json.Linq;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
-using FendaVia.Em2s.Security;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Em2s.Runtime;
-using FendaVia.Em2s.Runtime.Configuration;
-using FendaVia.Em2s.Runtime.Security;
-using FendaVia.ICM.Core;
 using FendaVia.Influx.Entities;
-using FendaVia.Influx.Query;
 using FendaVia.Influx.Runtime.Client;
 using System;
 using System.Collections;

@@ -4,7 +4,6 @@ using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.Entities;
-using FendaVia.Influx.Query;
 
 namespace FendaVia.Influx.ICM.Entities
 {

@@ -2,9 +2,7 @@
 
 using Newtonsoft.Json;
 using FendaVia.Em2s;
-using FendaVia.Em2s.ApplicationBlocks.Core.BusinessObjects;
 using FendaVia.Em2s.Core.Common;
-using FendaVia.Em2s.Core.Common.Enums;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.ICM;
 using FendaVia.ICM.Execution;
@@ -12,7 +10,6 @@ using FendaVia.ICM.Execution.RTC;
 using FendaVia.Influx.Entities;
 using FendaVia.Influx.Extensions.Helpers;
 using FendaVia.Influx.ICM.Entities;
-using FendaVia.Influx.ICM.EquipmentConstraints.Entities;
 using FendaVia.Influx.Model.Hydraulic;
 using System;
 using System.Collections.Generic;
@@ -440,7 +437,7 @@ namespace FendaVia.Influx.ICM.Execution
 
             var rtcInputs = new List<RTCInput>();
 
-            ICMLink link = entity.ICMLink;
+            ICMLink link = ((IDynamicLinkRule)entity).ICMLink;
 
             IEnumerable<ControlRuleBase> hindcastRules = context.FilterHindcastRules(controlRuleBases);
             if (hindcastRules.Any())

@@ -4,7 +4,6 @@ using System.Linq;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Core.Common;
 using FendaVia.Em2s.Runtime.Abstractions;
-using FendaVia.Influx.Entities.Enums;
 using FendaVia.Influx.Execution;
 using FendaVia.Influx.Execution.TasksManagement;
 using FendaVia.Influx.ICM.Entities;

@@ -1,0 +1,75 @@
+// Stand-in for the platform's client values: samples formatted for display.
+using System.Globalization;
+using FendaVia.Em2s.TimeSeries;
+
+namespace FendaVia.Influx.Runtime.Client;
+
+public class FormattedDataSample
+{
+    public FormattedDataSample(DateTime time, double? value, string formattedTime, string formattedValue)
+    {
+        Time = time;
+        Value = value;
+        FormattedTime = formattedTime;
+        FormattedValue = formattedValue;
+    }
+
+    public DateTime Time { get; }
+
+    public double? Value { get; }
+
+    public string FormattedTime { get; }
+
+    public string FormattedValue { get; }
+}
+
+public interface IFormattedDataSampleConverter
+{
+    FormattedDataSample GetFormattedDataSample(ScalarTimeSeries timeSeries, DataSample<double> sample);
+}
+
+/// <summary>Formats the value with a numeric format and the time as ISO 8601, in the invariant culture.</summary>
+public class FormattedDataSampleConverter : IFormattedDataSampleConverter
+{
+    private readonly string valueFormat;
+
+    public FormattedDataSampleConverter(string valueFormat = "0.###")
+    {
+        this.valueFormat = valueFormat;
+    }
+
+    public FormattedDataSample GetFormattedDataSample(ScalarTimeSeries timeSeries, DataSample<double> sample)
+    {
+        var time = sample.Time.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
+        return sample.IsMissing
+            ? new FormattedDataSample(sample.Time, null, time, string.Empty)
+            : new FormattedDataSample(sample.Time, sample.Value, time, sample.Value.ToString(valueFormat, CultureInfo.InvariantCulture));
+    }
+}
+
+/// <summary>A value at one time as a client shows it; empty when there is no value.</summary>
+public class ClientInstantValue
+{
+    public ClientInstantValue(FormattedDataSample sample)
+    {
+        Time = sample.Time;
+        Value = sample.Value;
+        FormattedValue = sample.FormattedValue;
+    }
+
+    private ClientInstantValue(DateTime time)
+    {
+        Time = time;
+        FormattedValue = string.Empty;
+    }
+
+    public DateTime Time { get; }
+
+    public double? Value { get; }
+
+    public string FormattedValue { get; }
+
+    public bool IsEmpty => Value == null;
+
+    public static ClientInstantValue CreateEmptyWithTime(DateTime time) => new ClientInstantValue(time);
+}

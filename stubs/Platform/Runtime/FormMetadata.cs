@@ -1,0 +1,136 @@
+// Stand-in for the platform's configurator form metadata: the builder interfaces and a service that records them.
+namespace Lordetro.Em2s.Configuration.Services;
+
+using System.Linq.Expressions;
+
+public enum AllFieldsBehavior
+{
+    Omit,
+}
+
+public interface IFormTypeMetadataBuilder<T>
+{
+    IFormTypeMetadataBuilder<T> Show<TProperty>(Expression<Func<T, TProperty>> property);
+
+    IFormTypeMetadataBuilder<T> BeginGroup(string groupName);
+
+    IFormTypeMetadataBuilder<T> EndGroup();
+}
+
+public interface IFormMetadataService
+{
+    IFormTypeMetadataBuilder<T> ForType<T>(AllFieldsBehavior allFieldsBehavior);
+}
+
+public interface IFormMetadataBuilder
+{
+    void Configure(IFormMetadataService metadataService);
+}
+
+/// <summary>
+/// A named group of a form and the fields it shows, in order.
+/// </summary>
+public sealed class FormGroup
+{
+    internal FormGroup(string name)
+    {
+        Name = name;
+    }
+
+    public string Name { get; }
+
+    public List<string> Fields { get; } = new List<string>();
+}
+
+/// <summary>
+/// The form of one type: the fields shown outside any group, and the groups, in declaration order.
+/// </summary>
+public sealed class FormTypeMetadata
+{
+    internal FormTypeMetadata(Type type, AllFieldsBehavior allFieldsBehavior)
+    {
+        Type = type;
+        AllFieldsBehavior = allFieldsBehavior;
+    }
+
+    public Type Type { get; }
+
+    public AllFieldsBehavior AllFieldsBehavior { get; }
+
+    public List<string> Fields { get; } = new List<string>();
+
+    public List<FormGroup> Groups { get; } = new List<FormGroup>();
+
+    public FormGroup Group(string name) => Groups.FirstOrDefault(g => g.Name == name);
+}
+
+/// <summary>
+/// Records what form metadata builders declare. ForType starts the type's form afresh; Show takes a property of the
+/// form's type (e => e.Property); groups do not nest, and EndGroup closes the open one.
+/// </summary>
+public class FormMetadataService : IFormMetadataService
+{
+    private readonly Dictionary<Type, FormTypeMetadata> forms = new Dictionary<Type, FormTypeMetadata>();
+
+    public IReadOnlyDictionary<Type, FormTypeMetadata> Forms => forms;
+
+    /// <summary>
+    /// The form recorded for the type, or null.
+    /// </summary>
+    public FormTypeMetadata For<T>() => forms.GetValueOrDefault(typeof(T));
+
+    public IFormTypeMetadataBuilder<T> ForType<T>(AllFieldsBehavior allFieldsBehavior)
+    {
+        var form = new FormTypeMetadata(typeof(T), allFieldsBehavior);
+        forms[typeof(T)] = form;
+        return new Builder<T>(form);
+    }
+
+    private sealed class Builder<T> : IFormTypeMetadataBuilder<T>
+    {
+        private readonly FormTypeMetadata form;
+        private FormGroup openGroup;
+
+        public Builder(FormTypeMetadata form)
+        {
+            this.form = form;
+        }
+
+        public IFormTypeMetadataBuilder<T> Show<TProperty>(Expression<Func<T, TProperty>> property)
+        {
+            ArgumentNullException.ThrowIfNull(property);
+            var body = property.Body is UnaryExpression { NodeType: ExpressionType.Convert } convert ? convert.Operand : property.Body;
+            if (body is not MemberExpression member || member.Expression != property.Parameters[0])
+            {
+                throw new ArgumentException($"Show takes a property of {typeof(T).Name}: {property}", nameof(property));
+            }
+
+            (openGroup?.Fields ?? form.Fields).Add(member.Member.Name);
+            return this;
+        }
+
+        public IFormTypeMetadataBuilder<T> BeginGroup(string groupName)
+        {
+            ArgumentException.ThrowIfNullOrEmpty(groupName);
+            if (openGroup != null)
+            {
+                throw new InvalidOperationException($"Group '{groupName}' begins inside the open group '{openGroup.Name}'.");
+            }
+
+            openGroup = new FormGroup(groupName);
+            form.Groups.Add(openGroup);
+            return this;
+        }
+
+        public IFormTypeMetadataBuilder<T> EndGroup()
+        {
+            if (openGroup == null)
+            {
+                throw new InvalidOperationException($"EndGroup without an open group on the form of {typeof(T).Name}.");
+            }
+
+            openGroup = null;
+            return this;
+        }
+    }
+}
