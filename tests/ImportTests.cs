@@ -1,6 +1,5 @@
-using System.IO.Compression;
-using System.Text;
 using FendaVia.Em2s;
+using FendaVia.Em2s.Runtime;
 using FendaVia.Influx.Configuration;
 using FendaVia.Influx.ICM.Configuration;
 using FendaVia.Influx.ICM.Entities;
@@ -33,11 +32,13 @@ public class ImportTests
         "Flap,F1,,,,N3,N1",
     };
 
-    private readonly EntityStore store = new EntityStore();
+    private readonly PlatformRuntime runtime = TestHost.Start();
+    private readonly EntityStore store;
     private readonly ICMModel model;
 
     public ImportTests()
     {
+        store = runtime.Store;
         model = store.Add(new ICMModel { Name = "Model", Projection = store.Add(new ProjectionSystem(Lambert93)) });
     }
 
@@ -133,28 +134,15 @@ public class ImportTests
     [Fact]
     public void Import_Throws()
     {
-        Assert.Throws<NotSupportedException>(() => new ICMImportService().Import(new ImportContext(store), Zip(("network.csv", Network))));
+        Assert.Throws<NotSupportedException>(() => Service.Import(new ImportContext(store), TestHost.Zip(("network.csv", Network))));
     }
+
+    private ICMImportService Service => Assert.IsType<ICMImportService>(runtime.GetImportService("ICM"));
 
     private ImportContext Update(params (string Name, string[] Lines)[] files)
     {
         var context = new ImportContext(store);
-        new ICMImportService().Update(context, model.Id, Zip(files));
+        Service.Update(context, model.Id, TestHost.Zip(files));
         return context;
-    }
-
-    private static byte[] Zip(params (string Name, string[] Lines)[] files)
-    {
-        using var stream = new MemoryStream();
-        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
-        {
-            foreach (var (name, lines) in files)
-            {
-                using var writer = new StreamWriter(archive.CreateEntry(name).Open(), Encoding.UTF8);
-                writer.Write(string.Join("\n", lines));
-            }
-        }
-
-        return stream.ToArray();
     }
 }

@@ -1,0 +1,53 @@
+using System.IO.Compression;
+using System.Text;
+using FendaVia.Em2s;
+using FendaVia.Em2s.Runtime;
+using ICMService;
+using Microsoft.Extensions.Configuration;
+using Xunit;
+
+// Imports share the module's temp folder and the module keeps the service URL in a static: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FendaVia.Influx.ICM.Tests;
+
+/// <summary>
+/// Starts ICMModule through the platform runtime, as the example does, with ICM:Url pointing at one simulation service
+/// stand-in started in-process on 127.0.0.1 for the whole test run.
+/// </summary>
+internal static class TestHost
+{
+    private static readonly Lazy<string> Service = new(() =>
+    {
+        var app = SimulationService.Build("http://127.0.0.1:0");
+        app.StartAsync().GetAwaiter().GetResult();
+        return app.Urls.First();
+    });
+
+    public static string ServiceUrl => Service.Value;
+
+    public static PlatformRuntime Start()
+    {
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string> { ["ICM:Url"] = ServiceUrl })
+            .Build();
+        var runtime = new PlatformRuntime(configuration, new EntityStore());
+        runtime.Start(new ICMModule());
+        return runtime;
+    }
+
+    public static byte[] Zip(params (string Name, string[] Lines)[] files)
+    {
+        using var stream = new MemoryStream();
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
+        {
+            foreach (var (name, lines) in files)
+            {
+                using var writer = new StreamWriter(archive.CreateEntry(name).Open(), Encoding.UTF8);
+                writer.Write(string.Join("\n", lines));
+            }
+        }
+
+        return stream.ToArray();
+    }
+}
