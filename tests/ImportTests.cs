@@ -11,12 +11,6 @@ namespace FendaVia.Influx.ICM.Tests;
 /// <summary>Network import (issue 2): ICMImportService.Update over the platform's import context and store.</summary>
 public class ImportTests
 {
-    private const string Lambert93 = "PROJCS[\"RGF93 / Lambert-93\",GEOGCS[\"RGF93\",DATUM[\"Reseau_Geodesique_Francais_1993\","
-        + "SPHEROID[\"GRS 1980\",6378137,298.257222101],TOWGS84[0,0,0,0,0,0,0]],PRIMEM[\"Greenwich\",0],"
-        + "UNIT[\"degree\",0.0174532925199433]],PROJECTION[\"Lambert_Conformal_Conic_2SP\"],PARAMETER[\"standard_parallel_1\",49],"
-        + "PARAMETER[\"standard_parallel_2\",44],PARAMETER[\"latitude_of_origin\",46.5],PARAMETER[\"central_meridian\",3],"
-        + "PARAMETER[\"false_easting\",700000],PARAMETER[\"false_northing\",6600000],UNIT[\"metre\",1],AXIS[\"X\",EAST],AXIS[\"Y\",NORTH]]";
-
     private static readonly string[] Network =
     {
         "Type,NameId,CoordinateX,CoordinateY,FloodLevel,UpStreamNodeName,DownStreamNodeName,Length,Height,UpStreamInvertLevel,DsStreamInvertLevel,Crest,MinHeight,MaxHeight,MaxOpening",
@@ -39,7 +33,7 @@ public class ImportTests
     public ImportTests()
     {
         store = runtime.Store;
-        model = store.Add(new ICMModel { Name = "Model", Projection = store.Add(new ProjectionSystem(Lambert93)) });
+        model = store.Add(new ICMModel { Name = "Model", Projection = store.Add(new ProjectionSystem(TestHost.Lambert93)) });
     }
 
     [Fact]

@@ -2,8 +2,8 @@
 namespace FendaVia.Em2s.Configuration;
 
 /// <summary>
-/// Handed to InfluxModule.Setup(ConfigurationApplicationModuleSetup); a registered service is created anew, with
-/// its parameterless constructor (public or not), each time it is resolved.
+/// Handed to InfluxModule.Setup(ConfigurationApplicationModuleSetup); a registered service goes into the store's
+/// services and is created there, with its parameterless constructor (public or not), when first resolved.
 /// </summary>
 public class ConfigurationApplicationModuleSetup
 {

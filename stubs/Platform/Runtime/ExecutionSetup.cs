@@ -2,8 +2,8 @@
 namespace FendaVia.Em2s.Execution;
 
 /// <summary>
-/// Handed to InfluxModule.Setup(ExecutionApplicationModuleSetup); an entity-store service is created once per
-/// store, with its parameterless constructor (public or not), when it is first resolved.
+/// Handed to InfluxModule.Setup(ExecutionApplicationModuleSetup); an entity-store service goes into the store's
+/// services and is created there, with its parameterless constructor (public or not), when first resolved.
 /// </summary>
 public class ExecutionApplicationModuleSetup
 {
@@ -16,8 +16,7 @@ public class ExecutionApplicationModuleSetup
 
     public void RegisterEntityStoreService<TService, TImplementation>() where TImplementation : TService
     {
-        var instance = new Lazy<object>(() => Activator.CreateInstance(typeof(TImplementation), nonPublic: true));
-        services.Register(typeof(TService), _ => instance.Value);
+        services.Register(typeof(TService), _ => Activator.CreateInstance(typeof(TImplementation), nonPublic: true));
     }
 }
 
