@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
-using System.Text.RegularExpressions;
 using FendaVia.ICM.Execution;
 using FendaVia.ICM.Results;
 using Newtonsoft.Json;
@@ -108,25 +107,11 @@ public static class SimulationService
     }
 
     /// <summary>
-    /// Times in the path: ISO 8601 (UTC unless it says otherwise), yyyyMMddHHmmss, or a count of
-    /// ticks, Unix milliseconds or Unix seconds, bare or as Date(n).
+    /// Times in the path are UTC, written yyyyMMdd'T'HHmmss'Z' by the module's web client.
     /// </summary>
     internal static DateTime ParseTime(string text)
     {
-        text = Uri.UnescapeDataString(text).Trim();
-        var number = Regex.Match(text, @"^/?(?:Date\()?(-?\d+)(?:[+-]\d{4})?\)?/?$");
-        if (number.Success && text.Length != 14)
-        {
-            long n = long.Parse(number.Groups[1].Value, CultureInfo.InvariantCulture);
-            return n > 100_000_000_000_000L ? new DateTime(n, DateTimeKind.Utc)
-                : n > 10_000_000_000L ? DateTime.UnixEpoch.AddMilliseconds(n) : DateTime.UnixEpoch.AddSeconds(n);
-        }
-
-        var styles = DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal;
-        var formats = new[] { "yyyyMMddHHmmss", "yyyyMMdd'T'HHmmss'Z'", "yyyyMMdd'T'HHmmss" };
-        return DateTime.TryParseExact(text, formats, CultureInfo.InvariantCulture, styles, out var exact)
-            ? exact
-            : DateTime.Parse(text, CultureInfo.InvariantCulture, styles);
+        return DateTime.ParseExact(Uri.UnescapeDataString(text), "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
     }
 
     internal static DateTime Utc(DateTime time)

@@ -1,5 +1,6 @@
-// Stand-in for the platform's compute dispatcher: records the samples handed over for computation.
+// Stand-in for the platform's compute dispatcher: traces the samples handed over for computation.
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using FendaVia.Em2s.TimeSeries;
 
 namespace Lordetro.Em2s.Application.TimeSeries;
@@ -14,59 +15,26 @@ public interface IComputeDispatcherFactory
     IComputeDispatcher Create(string name);
 }
 
-/// <summary>One hand-over to a dispatcher.</summary>
-public sealed record ComputeRequest(ScalarTimeSeries TimeSeries, DateTime ForecastTime, IReadOnlyList<DataSample<double>> Samples);
-
-public class ComputeDispatcher : IComputeDispatcher
-{
-    private readonly List<ComputeRequest> requests = new List<ComputeRequest>();
-
-    public ComputeDispatcher(string name)
-    {
-        Name = name;
-    }
-
-    public string Name { get; }
-
-    public bool Disposed { get; private set; }
-
-    public IReadOnlyList<ComputeRequest> Requests => requests;
-
-    public void AppendObservedAndForecastCompute(ReadOnlyCollection<DataSample<double>> samples, DateTime forecastTime, ScalarTimeSeries timeSeries)
-    {
-        requests.Add(new ComputeRequest(timeSeries, forecastTime, samples.ToList()));
-    }
-
-    public void Dispose()
-    {
-        Disposed = true;
-    }
-}
-
 public class ComputeDispatcherFactory : IComputeDispatcherFactory
 {
-    private readonly List<ComputeDispatcher> dispatchers = new List<ComputeDispatcher>();
+    public IComputeDispatcher Create(string name) => new ComputeDispatcher(name);
 
-    /// <summary>Every dispatcher created, in order.</summary>
-    public IReadOnlyList<ComputeDispatcher> Dispatchers
+    private sealed class ComputeDispatcher : IComputeDispatcher
     {
-        get
-        {
-            lock (dispatchers)
-            {
-                return dispatchers.ToList();
-            }
-        }
-    }
+        private readonly string name;
 
-    public IComputeDispatcher Create(string name)
-    {
-        var dispatcher = new ComputeDispatcher(name);
-        lock (dispatchers)
+        public ComputeDispatcher(string name)
         {
-            dispatchers.Add(dispatcher);
+            this.name = name;
         }
 
-        return dispatcher;
+        public void AppendObservedAndForecastCompute(ReadOnlyCollection<DataSample<double>> samples, DateTime forecastTime, ScalarTimeSeries timeSeries)
+        {
+            Trace.WriteLine($"[{name}] compute {timeSeries.Name}: {samples.Count} samples, forecast time {forecastTime:o}");
+        }
+
+        public void Dispose()
+        {
+        }
     }
 }

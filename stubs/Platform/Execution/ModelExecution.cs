@@ -33,12 +33,9 @@ public class ModelExecution
 
     public bool Success { get; private set; }
 
-    public bool Ended { get; private set; }
-
     public void ExecutionEnd(bool success)
     {
         Success = success;
-        Ended = true;
     }
 }
 

@@ -15,7 +15,8 @@ public interface IModelExecutionRepository
 }
 
 /// <summary>
-/// Created executions get the next whole-number Id and the model's ModelVersion; Save keeps them.
+/// Created executions get the next whole-number Id (one sequence for the process, as the platform's database gives
+/// ids unique across models and stores, so run names never repeat) and the model's ModelVersion; Save keeps them.
 /// Look-ups give the model's kept executions whose forecast time lies in the criteria's window
 /// (both ends included) and whose success matches, ordered by Id. DeleteHistory removes the
 /// model's executions whose forecast time is before the given date.
@@ -23,7 +24,7 @@ public interface IModelExecutionRepository
 public class ModelExecutionRepository : IModelExecutionRepository
 {
     private readonly List<ModelExecution> executions = new List<ModelExecution>();
-    private long lastId;
+    private static long lastId;
 
     /// <summary>Every kept execution, by Id.</summary>
     public IReadOnlyList<ModelExecution> Executions

@@ -1,56 +1,31 @@
-// Stand-in for the platform's task progress reporter: records (and traces) what a task reports.
+// Stand-in for the platform's task progress reporter: traces what a task reports.
 using System.Diagnostics;
 
 namespace FendaVia.Em2s.Runtime.Abstractions;
 
 public class TaskProgress
 {
-    private readonly List<TaskProgress> subTasks = new List<TaskProgress>();
-    private readonly List<string> messages = new List<string>();
+    private readonly string name;
 
-    public TaskProgress(string name = null, double weight = 1)
+    public TaskProgress(string name)
     {
-        Name = name;
-        Weight = weight;
+        this.name = name;
     }
 
-    public string Name { get; }
-
-    public double Weight { get; }
-
-    public TaskProgress Parent { get; private set; }
-
-    /// <summary>The last percentage reported (100 once ended).</summary>
-    public double Percentage { get; private set; }
-
-    public bool Ended { get; private set; }
-
-    public IReadOnlyList<TaskProgress> SubTasks => subTasks;
-
-    public IReadOnlyList<string> Messages => messages;
-
+    /// <summary>A part of this task weighing weight against its other parts.</summary>
     public TaskProgress CreateSubTask(string name, double weight)
     {
-        var subTask = new TaskProgress(name, weight) { Parent = this };
-        subTasks.Add(subTask);
-        return subTask;
+        Trace.WriteLine($"[{this.name}] part {name} (weight {weight})");
+        return new TaskProgress($"{this.name}/{name}");
     }
 
     public void ReportProgress(double percentage, string message = null)
     {
-        Percentage = percentage;
-        if (message != null)
-        {
-            messages.Add(message);
-        }
-
-        Trace.WriteLine($"[{Name}] {percentage:0.#}% {message}");
+        Trace.WriteLine($"[{name}] {percentage:0.#}% {message}");
     }
 
     public void ReportEnd()
     {
-        Percentage = 100;
-        Ended = true;
-        Trace.WriteLine($"[{Name}] end");
+        Trace.WriteLine($"[{name}] end");
     }
 }
