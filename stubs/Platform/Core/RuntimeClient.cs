@@ -28,22 +28,15 @@ public interface IFormattedDataSampleConverter
     FormattedDataSample GetFormattedDataSample(ScalarTimeSeries timeSeries, DataSample<double> sample);
 }
 
-/// <summary>Formats the value with a numeric format and the time as ISO 8601, in the invariant culture.</summary>
+/// <summary>Formats the value with up to three decimals and the time as ISO 8601, in the invariant culture.</summary>
 public class FormattedDataSampleConverter : IFormattedDataSampleConverter
 {
-    private readonly string valueFormat;
-
-    public FormattedDataSampleConverter(string valueFormat = "0.###")
-    {
-        this.valueFormat = valueFormat;
-    }
-
     public FormattedDataSample GetFormattedDataSample(ScalarTimeSeries timeSeries, DataSample<double> sample)
     {
         var time = sample.Time.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
         return sample.IsMissing
             ? new FormattedDataSample(sample.Time, null, time, string.Empty)
-            : new FormattedDataSample(sample.Time, sample.Value, time, sample.Value.ToString(valueFormat, CultureInfo.InvariantCulture));
+            : new FormattedDataSample(sample.Time, sample.Value, time, sample.Value.ToString("0.###", CultureInfo.InvariantCulture));
     }
 }
 
@@ -54,18 +47,22 @@ public class ClientInstantValue
     {
         Time = sample.Time;
         Value = sample.Value;
+        FormattedTime = sample.FormattedTime;
         FormattedValue = sample.FormattedValue;
     }
 
     private ClientInstantValue(DateTime time)
     {
         Time = time;
+        FormattedTime = string.Empty;
         FormattedValue = string.Empty;
     }
 
     public DateTime Time { get; }
 
     public double? Value { get; }
+
+    public string FormattedTime { get; }
 
     public string FormattedValue { get; }
 

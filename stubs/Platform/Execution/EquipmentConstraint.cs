@@ -47,22 +47,14 @@ public interface IEquipmentConstraintManager
     IEnumerable<EquipmentConstraintWithBounds> Get(EquipmentConstraintQuery query);
 }
 
+/// <summary>What the converter service needs: the run's window, the model's mappings and the constraints to convert.</summary>
 public class EquipmentConstraintControlRuleConversionContext
 {
     public EquipmentConstraintControlRuleConversionContext(IExecutionEntityStore entityStore, NetworkModel model, DateTime? forecastTime, DateTime startTime, DateTime endTime)
     {
-        EntityStore = entityStore;
-        Model = model;
-        ForecastTime = forecastTime;
         StartTime = startTime;
         EndTime = endTime;
     }
-
-    public IExecutionEntityStore EntityStore { get; }
-
-    public NetworkModel Model { get; }
-
-    public DateTime? ForecastTime { get; }
 
     public DateTime StartTime { get; }
 
