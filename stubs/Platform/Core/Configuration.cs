@@ -1,7 +1,5 @@
 // Stand-in for the platform's configuration attributes, entity references and the validation
 // context of a configuration version.
-using FendaVia.Em2s;
-
 namespace FendaVia.Em2s.Configuration;
 
 /// <summary>Marks a property that the configuration stores.</summary>

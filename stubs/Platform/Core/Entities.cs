@@ -32,7 +32,7 @@ public interface IInfluxEntitySaveChangesContext
 
 public abstract class EntityBase : IEntityBase
 {
-    public Guid Id { get; set; } = Guid.NewGuid();
+    public Guid Id { get; } = Guid.NewGuid();
 
     public string Name { get; set; }
 

@@ -1,5 +1,6 @@
 // Stand-in for the platform's configuration import: the import context over the configuration
 // application, the temp folder, and asset synchronisation.
+using System.Diagnostics;
 using System.Globalization;
 using FendaVia.Em2s;
 
@@ -28,7 +29,6 @@ public class ImportContext : IConfigurationImportContext
     private readonly List<EntityBase> added = new List<EntityBase>();
     private readonly List<EntityBase> updated = new List<EntityBase>();
     private readonly List<EntityBase> deleted = new List<EntityBase>();
-    private readonly List<string> messages = new List<string>();
 
     public ImportContext(IConfigurationApplication application)
     {
@@ -37,10 +37,7 @@ public class ImportContext : IConfigurationImportContext
 
     public EntityBase[] AllEntities => application.All.ToArray();
 
-    /// <summary>The messages reported, in order.</summary>
-    public IReadOnlyList<string> Messages => messages.ToList();
-
-    public void ReportMessage(string message) => messages.Add(message);
+    public void ReportMessage(string message) => Trace.WriteLine(message);
 
     public void AddEntity(EntityBase entity)
     {

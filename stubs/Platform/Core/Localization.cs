@@ -41,8 +41,6 @@ public class LocalizableString
 
     public static LocalizableString FromString(string value) => new LocalizableString(null, null, value);
 
-    public override string ToString() => Value;
-
     /// <summary>Reads the entry through the resource class's static (usually internal) ResourceManager property.</summary>
     private static string Resolve(Type resourceType, string name)
     {

@@ -23,7 +23,6 @@ public class ModelInputDataQuery
         Start = start;
         End = end;
         Step = step;
-        Hindcast = hindcast;
     }
 
     public DateTime Start { get; }
@@ -31,8 +30,6 @@ public class ModelInputDataQuery
     public DateTime End { get; }
 
     public TimeSpan Step { get; }
-
-    public bool Hindcast { get; }
 
     /// <summary>Drop a value equal to the one before it.</summary>
     public bool RemoveConstantValues { get; set; }
@@ -45,10 +42,7 @@ public abstract class ModelScalarInput : InfluxEntity
     /// <summary>The series the input reads; the host's configuration sets it.</summary>
     public ScalarTimeSeries SourceTimeSeries { get; set; }
 
-    /// <summary>Give <see cref="DefaultValue"/> at the steps where the source has no value.</summary>
     public bool UseDefaultvalue { get; set; }
-
-    public double DefaultValue { get; set; }
 
     public ModelInputAggregation Aggregation { get; set; }
 
@@ -56,9 +50,8 @@ public abstract class ModelScalarInput : InfluxEntity
 
     /// <summary>
     /// One sample per step from the query's start to its end (both included), each the source's
-    /// latest value at or before the step's time; a step without one gives the default value when
-    /// asked, else a missing sample. With RemoveConstantValues a value equal to the one before it
-    /// is dropped.
+    /// latest value at or before the step's time; a step without one gives a missing sample. With
+    /// RemoveConstantValues a value equal to the one before it is dropped.
     /// </summary>
     public DataSample<double>[] GetScalarDataSamples(ModelInputDataQuery query)
     {
@@ -73,7 +66,6 @@ public abstract class ModelScalarInput : InfluxEntity
         {
             var source = SourceTimeSeries?.GetDataSample(time);
             var sample = source != null && source.IsNotMissing() ? new DataSample<double>(time, source.Value, source.IsValid)
-                : UseDefaultvalue ? new DataSample<double>(time, DefaultValue)
                 : new DataSample<double>(time, 0, isMissing: true);
             var constant = previous != null && previous.IsNotMissing() && sample.IsNotMissing() && previous.Value == sample.Value;
             if (!(query.RemoveConstantValues && constant))
@@ -112,6 +104,4 @@ public class InfluxPeriodInterval
     public DateTime Start { get; }
 
     public DateTime End { get; }
-
-    public override string ToString() => $"{Start:o} - {End:o}";
 }

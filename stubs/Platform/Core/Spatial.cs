@@ -17,47 +17,24 @@ public class Location
     public double Latitude { get; set; }
 
     public double Longitude { get; set; }
-
-    public override string ToString() => $"{Latitude}, {Longitude}";
 }
 
 /// <summary>A coordinate system given as WKT.</summary>
 public class ProjectionSystem : EntityBase
 {
-    private readonly object transformLock = new object();
-    private string transformWkt;
+    private readonly string wkt;
     private MathTransform transform;
-
-    public ProjectionSystem()
-    {
-    }
 
     public ProjectionSystem(string wkt)
     {
-        Wkt = wkt;
+        this.wkt = wkt;
     }
-
-    public string Wkt { get; set; }
 
     /// <summary>The point (x, y) of this system in WGS84 degrees.</summary>
     public Location ConvertToWgs(double x, double y)
     {
-        var (longitude, latitude) = GetTransform().Transform(x, y);
+        transform ??= new CoordinateTransformationFactory().CreateFromCoordinateSystems(new CoordinateSystemFactory().CreateFromWkt(wkt), GeographicCoordinateSystem.WGS84).MathTransform;
+        var (longitude, latitude) = transform.Transform(x, y);
         return new Location(latitude, longitude);
-    }
-
-    private MathTransform GetTransform()
-    {
-        lock (transformLock)
-        {
-            if (transform == null || transformWkt != Wkt)
-            {
-                var source = new CoordinateSystemFactory().CreateFromWkt(Wkt);
-                transform = new CoordinateTransformationFactory().CreateFromCoordinateSystems(source, GeographicCoordinateSystem.WGS84).MathTransform;
-                transformWkt = Wkt;
-            }
-
-            return transform;
-        }
     }
 }

@@ -35,8 +35,6 @@ namespace FendaVia.Influx.Configuration
     {
         IReadOnlyList<EntityBase> All { get; }
 
-        T Add<T>(T entity) where T : EntityBase;
-
         void Save(EntityBase entity);
 
         void Remove(EntityBase entity);

@@ -23,10 +23,7 @@ public sealed class StandardInfluxQuantityAttribute : Attribute
 {
     public StandardInfluxQuantityAttribute(string quantity)
     {
-        Quantity = quantity;
     }
-
-    public string Quantity { get; }
 }
 
 [AttributeUsage(AttributeTargets.Property)]
@@ -36,17 +33,13 @@ public sealed class ShowTimeSeriesInHierarchyAttribute : Attribute
 
 public interface ITimeSeriesBase
 {
-    string Name { get; }
 }
 
 public class Quantity
 {
     public Quantity(string name)
     {
-        Name = name;
     }
-
-    public string Name { get; }
 }
 
 /// <summary>One value at one time; a sample can be invalid or missing.</summary>
@@ -73,8 +66,6 @@ public class DataSample<T>
     public bool IsNotMissing() => !IsMissing;
 
     public DataSample<T> DuplicateWithValue(T value) => new DataSample<T>(Time, value, IsValid, IsMissing);
-
-    public override string ToString() => IsMissing ? $"{Time:o} missing" : $"{Time:o} {Value}{(IsValid ? string.Empty : " (invalid)")}";
 }
 
 public interface IScalarTimeSeriesSource
@@ -110,7 +101,7 @@ internal sealed class MemoryScalarTimeSeriesSource : IScalarTimeSeriesSource
     }
 }
 
-public class ScalarTimeSeries : ITimeSeriesBase
+public class ScalarTimeSeries
 {
     public ScalarTimeSeries(string name = null, Quantity quantity = null)
     {
@@ -118,9 +109,9 @@ public class ScalarTimeSeries : ITimeSeriesBase
         Quantity = quantity;
     }
 
-    public string Name { get; set; }
+    public string Name { get; }
 
-    public Quantity Quantity { get; set; }
+    public Quantity Quantity { get; }
 
     public IScalarTimeSeriesSource Source { get; } = new MemoryScalarTimeSeriesSource();
 
@@ -152,23 +143,14 @@ public class ScalarTimeSeries : ITimeSeriesBase
 
         return result;
     }
-
-    public override string ToString() => Name;
 }
 
 /// <summary>A reference to a series, which can be embedded in (owned by) the entity.</summary>
 public class ScalarTimeSeriesReference
 {
-    public ScalarTimeSeriesReference()
+    public ScalarTimeSeriesReference(bool embedded = false)
     {
     }
-
-    public ScalarTimeSeriesReference(bool embedded)
-    {
-        Embedded = embedded;
-    }
-
-    public bool Embedded { get; }
 
     public ScalarTimeSeries Instance { get; set; }
 

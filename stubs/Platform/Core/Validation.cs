@@ -17,15 +17,10 @@ public class ObjectValidationError
 {
     public ObjectValidationError(ObjectValidationErrorType type, string message)
     {
-        Type = type;
         Message = message;
     }
 
-    public ObjectValidationErrorType Type { get; }
-
     public string Message { get; }
-
-    public override string ToString() => $"{Type}: {Message}";
 }
 
 public interface IValidatableObject

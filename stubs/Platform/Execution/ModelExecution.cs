@@ -5,14 +5,8 @@ namespace FendaVia.Influx.Execution;
 
 public class ModelExecution
 {
-    public ModelExecution()
-    {
-    }
-
     /// <summary>Whole number given by the repository when the execution is created.</summary>
     public long Id { get; internal set; }
-
-    public string Name { get; internal set; }
 
     public Guid ModelId { get; internal set; }
 

@@ -43,7 +43,6 @@ public class ModelExecutionRepository : IModelExecutionRepository
         return new T
         {
             Id = Interlocked.Increment(ref lastId),
-            Name = name,
             ModelId = model.Id,
             ModelVersion = model.ModelVersion,
             ForecastTime = forecastTime,

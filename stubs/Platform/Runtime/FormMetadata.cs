@@ -47,21 +47,16 @@ public sealed class FormGroup
 /// </summary>
 public sealed class FormTypeMetadata
 {
-    internal FormTypeMetadata(Type type, AllFieldsBehavior allFieldsBehavior)
+    internal FormTypeMetadata(AllFieldsBehavior allFieldsBehavior)
     {
-        Type = type;
         AllFieldsBehavior = allFieldsBehavior;
     }
-
-    public Type Type { get; }
 
     public AllFieldsBehavior AllFieldsBehavior { get; }
 
     public List<string> Fields { get; } = new List<string>();
 
     public List<FormGroup> Groups { get; } = new List<FormGroup>();
-
-    public FormGroup Group(string name) => Groups.FirstOrDefault(g => g.Name == name);
 }
 
 /// <summary>
@@ -72,8 +67,6 @@ public class FormMetadataService : IFormMetadataService
 {
     private readonly Dictionary<Type, FormTypeMetadata> forms = new Dictionary<Type, FormTypeMetadata>();
 
-    public IReadOnlyDictionary<Type, FormTypeMetadata> Forms => forms;
-
     /// <summary>
     /// The form recorded for the type, or null.
     /// </summary>
@@ -81,7 +74,7 @@ public class FormMetadataService : IFormMetadataService
 
     public IFormTypeMetadataBuilder<T> ForType<T>(AllFieldsBehavior allFieldsBehavior)
     {
-        var form = new FormTypeMetadata(typeof(T), allFieldsBehavior);
+        var form = new FormTypeMetadata(allFieldsBehavior);
         forms[typeof(T)] = form;
         return new Builder<T>(form);
     }

@@ -81,12 +81,9 @@ public class Hierarchy
 {
     internal Hierarchy(string name)
     {
-        Name = name;
         Root = new HierarchyNode(name, LocalizableString.FromString(name), Array.Empty<IEntityBase>());
         Root.AddChild(new HierarchyNode(StandardNodes.ModelsNodeId, LocalizableString.FromString(StandardNodes.ModelsNodeId), Array.Empty<IEntityBase>()));
     }
-
-    public string Name { get; }
 
     public HierarchyNode Root { get; }
 

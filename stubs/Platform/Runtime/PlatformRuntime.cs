@@ -60,11 +60,6 @@ public class PlatformRuntime
 
     public EntityStore Store { get; }
 
-    /// <summary>
-    /// The started modules, in start order.
-    /// </summary>
-    public IReadOnlyList<InfluxModule> Modules => modules;
-
     public ConfiguratorOptions Configurator => features.ConfiguratorOptions;
 
     public HierarchyGroupProvider HierarchyGroups { get; } = new HierarchyGroupProvider();
