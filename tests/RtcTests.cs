@@ -1,4 +1,3 @@
-using System.Reflection;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Core.Common;
 using FendaVia.Em2s.TimeSeries;
@@ -62,8 +61,8 @@ public class RtcTests
     [Fact]
     public void ScheduledRun_SendsRulesAndConstraintsAsRegulators_AndResultsFollowThem()
     {
-        var sent = new List<RTCRegulator[]>();
-        store.Services.Register(typeof(IICMWebApi), _ => Recorder.Create(sent));
+        var api = new RecordingApi();
+        store.Services.Register(typeof(IICMWebApi), _ => api);
 
         // W1: 1 then 2 in the hindcast, 3 in the forecast. S1: a level at N2 (min from the input, max from the link), then a
         // flow on S1 (bounds from the link). P1: a rule whose condition holds at the hindcast end (-15 min), not at the forecast.
@@ -89,9 +88,9 @@ public class RtcTests
         model.Execute(new TaskExecutionContext(store) { CurrentTime = slot });
 
         // Hindcast (-75 to -15 min) then forecast (-15 to +60 min): one regulator a link, its type by the link's kind.
-        Assert.Equal(2, sent.Count);
-        Assert.All(sent, s => Assert.Equal(new[] { ("W1", RegulatorType.WeirSillLevel), ("S1", RegulatorType.OrificeRadialGate), ("P1", RegulatorType.PumpStationSetpoint) }, s.Select(r => (r.Id, r.Type))));
-        var forecast = sent[1].ToDictionary(r => r.Id);
+        Assert.Equal(2, api.Regulators.Count);
+        Assert.All(api.Regulators, s => Assert.Equal(new[] { ("W1", RegulatorType.WeirSillLevel), ("S1", RegulatorType.OrificeRadialGate), ("P1", RegulatorType.PumpStationSetpoint) }, s.Select(r => (r.Id, r.Type))));
+        var forecast = api.Regulators[1].ToDictionary(r => r.Id);
 
         // W1's inputs in time order: hindcast rules, forecast rules but the one from +30 min, merged away by the constraint's
         // higher priority, then the constraint (0.25 + MinPosition 0.5) in its window.
@@ -165,35 +164,4 @@ public class RtcTests
 
     private T Input<T>(params (int Minute, double Value)[] values) where T : ICMScalarInput, new() =>
         new T { SourceTimeSeries = Series(values), AggregationPeriod = 15 * Minute };
-
-    /// <summary>The module's web client, recording the regulators that runs send.</summary>
-    public class Recorder : DispatchProxy
-    {
-        private readonly IICMWebApi api = new ICMWebApi();
-        private List<RTCRegulator[]> sent;
-
-        public static IICMWebApi Create(List<RTCRegulator[]> sent)
-        {
-            var proxy = Create<IICMWebApi, Recorder>();
-            ((Recorder)(object)proxy).sent = sent;
-            return proxy;
-        }
-
-        protected override object Invoke(MethodInfo method, object[] args)
-        {
-            if (method.Name == nameof(IICMWebApi.BuildRTCInputs))
-            {
-                sent.Add((RTCRegulator[])args[1]);
-            }
-
-            try
-            {
-                return method.Invoke(api, args);
-            }
-            catch (TargetInvocationException e)
-            {
-                throw e.InnerException;
-            }
-        }
-    }
 }

@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Text;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Runtime;
+using FendaVia.ICM.Execution;
+using FendaVia.ICM.Results;
 using ICMService;
 using Microsoft.Extensions.Configuration;
 using Xunit;
@@ -56,4 +58,68 @@ internal static class TestHost
 
         return stream.ToArray();
     }
+}
+
+/// <summary>The module's web client, recording the inputs and regulators sent, the runs started, the results read and the logs read.</summary>
+internal sealed class RecordingApi : IICMWebApi
+{
+    private readonly ICMWebApi api = new();
+
+    public List<ObjectSample> Inputs { get; } = new();
+
+    public List<RTCRegulator[]> Regulators { get; } = new();
+
+    public List<RunParameters> Runs { get; } = new();
+
+    public List<ResultSelection> Reads { get; } = new();
+
+    public List<string> Logs { get; } = new();
+
+    public void Clear()
+    {
+        Inputs.Clear();
+        Runs.Clear();
+        Reads.Clear();
+        Logs.Clear();
+    }
+
+    public string PrepareSession(string runName, DateTime start, DateTime end, TimeSpan step, TimeSpan inputTimeStep) => api.PrepareSession(runName, start, end, step, inputTimeStep);
+
+    public bool BuildInputs(string sessionIdentifier, ObjectSample[] inputs)
+    {
+        Inputs.AddRange(inputs);
+        return api.BuildInputs(sessionIdentifier, inputs);
+    }
+
+    public bool BuildRTCInputs(string sessionIdentifier, RTCRegulator[] inputs)
+    {
+        Regulators.Add(inputs);
+        return api.BuildRTCInputs(sessionIdentifier, inputs);
+    }
+
+    public ICMSimStatus ExecuteRun(string sessionIdentifier, RunParameters parameters, CancellationToken token)
+    {
+        Runs.Add(parameters);
+        return api.ExecuteRun(sessionIdentifier, parameters, token);
+    }
+
+    public ObjectResult[] ReadResult(string sessionIdentifier, ResultSelection selection)
+    {
+        Reads.Add(selection);
+        return api.ReadResult(sessionIdentifier, selection);
+    }
+
+    public string DeleteRun(string modelGroup, List<string> runNames) => api.DeleteRun(modelGroup, runNames);
+
+    public string CleanHistory(DateTime history) => api.CleanHistory(history);
+
+    public byte[] GetRunDirectoryFile(string runName) => api.GetRunDirectoryFile(runName);
+
+    public string ReadLog(string sessionIdentifier)
+    {
+        Logs.Add(api.ReadLog(sessionIdentifier));
+        return Logs[^1];
+    }
+
+    public void Cancel(string sessionIdentifier) => api.Cancel(sessionIdentifier);
 }
