@@ -188,7 +188,8 @@ internal static class EntityValidator
     private static double? ToNumber(object value) => value switch
     {
         TimeSpan span => span.Ticks,
-        int or long or short or sbyte or byte or ushort or uint or ulong or float or double or decimal => Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture),
+        int number => number,
+        double number => number,
         _ => null,
     };
 
