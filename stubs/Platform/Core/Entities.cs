@@ -41,8 +41,6 @@ public abstract class EntityBase : IEntityBase
     /// <summary>The services of the store that holds the entity; set when a store takes it.</summary>
     public IServiceProvider ServiceProvider { get; internal set; }
 
-    public override string ToString() => $"{GetType().Name} '{Name}'";
-
     protected virtual void OnValidate(ICollection<ObjectValidationError> errors)
     {
     }

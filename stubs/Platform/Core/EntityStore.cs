@@ -15,11 +15,7 @@ public class EntityStore : IEntityStore, IExecutionEntityStore, IConfigurationAp
     public EntityStore()
     {
         Services = new ServiceRegistry();
-        foreach (var type in new[] { typeof(EntityStore), typeof(IEntityStore), typeof(IExecutionEntityStore), typeof(IConfigurationApplication) })
-        {
-            Services.Register(type, _ => this);
-        }
-
+        Services.Register(typeof(IConfigurationApplication), _ => this);
         Services.Register(typeof(IModelExecutionRepository), _ => new ModelExecutionRepository());
         Services.Register(typeof(IControlRuleMergeService), _ => new ControlRuleMergeService());
         Services.Register(typeof(IEquipmentConstraintControlRuleConverterService), _ => new EquipmentConstraintControlRuleConverterService());
@@ -29,42 +25,23 @@ public class EntityStore : IEntityStore, IExecutionEntityStore, IConfigurationAp
     public ServiceRegistry Services { get; }
 
     /// <summary>The stored entities, in the order they were added.</summary>
-    public IReadOnlyList<EntityBase> All
-    {
-        get
-        {
-            lock (entities)
-            {
-                return entities.ToList();
-            }
-        }
-    }
+    public IReadOnlyList<EntityBase> All => entities.ToList();
 
     public IEnumerable<IEntityBase> Entities => All;
 
     /// <summary>Stores the entity (once) and attaches it: its ServiceProvider becomes <see cref="Services"/>.</summary>
     public T Add<T>(T entity) where T : EntityBase
     {
-        ArgumentNullException.ThrowIfNull(entity);
-        lock (entities)
+        if (!entities.Contains(entity))
         {
-            if (!entities.Contains(entity))
-            {
-                entities.Add(entity);
-            }
+            entities.Add(entity);
         }
 
         entity.ServiceProvider = Services;
         return entity;
     }
 
-    public void Remove(EntityBase entity)
-    {
-        lock (entities)
-        {
-            entities.Remove(entity);
-        }
-    }
+    public void Remove(EntityBase entity) => entities.Remove(entity);
 
     /// <summary>Adds the entity when absent, then runs its save hook with a repository over this store.</summary>
     public void Save(EntityBase entity)
@@ -91,8 +68,7 @@ public class EntityStore : IEntityStore, IExecutionEntityStore, IConfigurationAp
 
     private static bool IsDescendant(IEntityBase entity, IEntityBase ancestor)
     {
-        var depth = 0;
-        for (var parent = entity.Parent; parent != null && depth < 1000; parent = parent.Parent, depth++)
+        for (var parent = entity.Parent; parent != null; parent = parent.Parent)
         {
             if (parent.Id == ancestor.Id)
             {
@@ -116,6 +92,6 @@ public class EntityStore : IEntityStore, IExecutionEntityStore, IConfigurationAp
 
         public T Get<T>(Guid id) where T : class => store.GetEntity<T>(id);
 
-        public T GetParent<T>(IEntityBase entity) where T : class => entity?.Parent == null ? null : store.GetEntity<T>(entity.Parent.Id) ?? entity.Parent as T;
+        public T GetParent<T>(IEntityBase entity) where T : class => entity.Parent == null ? null : store.GetEntity<T>(entity.Parent.Id);
     }
 }

@@ -32,7 +32,7 @@ public class ImportContext : IConfigurationImportContext
 
     public ImportContext(IConfigurationApplication application)
     {
-        this.application = application ?? throw new ArgumentNullException(nameof(application));
+        this.application = application;
     }
 
     public EntityBase[] AllEntities => application.All.ToArray();

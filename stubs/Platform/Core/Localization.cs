@@ -22,20 +22,18 @@ public class LocalizableString
 
     public string ResourceName { get; }
 
-    /// <summary>The text in the current UI culture (a resource name that has no entry gives the name itself).</summary>
-    public string Value => ResourceType == null ? text : Resolve(ResourceType, ResourceName) ?? ResourceName;
+    /// <summary>The text in the current UI culture.</summary>
+    public string Value => ResourceType == null ? text : Resolve(ResourceType, ResourceName);
 
     public static LocalizableString FromResource(Type resourceType, string resourceName)
     {
-        ArgumentNullException.ThrowIfNull(resourceType);
         return new LocalizableString(resourceType, resourceName, null);
     }
 
     /// <summary>From a resource property, e.g. <c>() =&gt; Resources.Label</c>.</summary>
     public static LocalizableString FromResource(Expression<Func<string>> resourceProperty)
     {
-        var member = (resourceProperty.Body as MemberExpression)?.Member
-                     ?? throw new ArgumentException("The expression must read a resource property.", nameof(resourceProperty));
+        var member = ((MemberExpression)resourceProperty.Body).Member;
         return FromResource(member.DeclaringType, member.Name);
     }
 
@@ -45,8 +43,7 @@ public class LocalizableString
     private static string Resolve(Type resourceType, string name)
     {
         var property = resourceType.GetProperty("ResourceManager", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-        var manager = property?.GetValue(null) as ResourceManager
-                      ?? throw new InvalidOperationException($"{resourceType.FullName} has no static ResourceManager property.");
+        var manager = (ResourceManager)property.GetValue(null);
         return manager.GetString(name, CultureInfo.CurrentUICulture);
     }
 }

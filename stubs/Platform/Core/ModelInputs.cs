@@ -55,16 +55,11 @@ public abstract class ModelScalarInput : InfluxEntity
     /// </summary>
     public DataSample<double>[] GetScalarDataSamples(ModelInputDataQuery query)
     {
-        if (query.Step <= TimeSpan.Zero)
-        {
-            throw new ArgumentException("The query step must be positive.", nameof(query));
-        }
-
         var samples = new List<DataSample<double>>();
         DataSample<double> previous = null;
         for (var time = query.Start; time <= query.End; time = time.Add(query.Step))
         {
-            var source = SourceTimeSeries?.GetDataSample(time);
+            var source = SourceTimeSeries.GetDataSample(time);
             var sample = source != null && source.IsNotMissing() ? new DataSample<double>(time, source.Value, source.IsValid)
                 : new DataSample<double>(time, 0, isMissing: true);
             var constant = previous != null && previous.IsNotMissing() && sample.IsNotMissing() && previous.Value == sample.Value;
@@ -85,10 +80,9 @@ public static class InfluxConfigurationHelper
     /// <summary>One error when the reference has no instance.</summary>
     public static IEnumerable<ObjectValidationError> CheckEntityReferenceIsNotNull<T>(object owner, EntityReference<T> reference) where T : class, IEntityBase
     {
-        if (reference?.Instance == null)
+        if (reference.Instance == null)
         {
-            var ownerName = (owner as IEntityBase)?.Name ?? owner?.GetType().Name;
-            yield return new ObjectValidationError(ObjectValidationErrorType.Error, $"{ownerName}: no {typeof(T).Name} is referenced.");
+            yield return new ObjectValidationError(ObjectValidationErrorType.Error, $"{((IEntityBase)owner).Name}: no {typeof(T).Name} is referenced.");
         }
     }
 }

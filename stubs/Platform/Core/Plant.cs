@@ -35,24 +35,15 @@ public class Catchment : EntityBase
     /// <summary>The series attached under that name, made when there is none.</summary>
     public ScalarTimeSeries AttachScalarTimeSeries(string name)
     {
-        lock (series)
+        if (!series.TryGetValue(name, out var timeSeries))
         {
-            if (!series.TryGetValue(name, out var timeSeries))
-            {
-                timeSeries = new ScalarTimeSeries(name);
-                series.Add(name, timeSeries);
-            }
-
-            return timeSeries;
+            timeSeries = new ScalarTimeSeries(name);
+            series.Add(name, timeSeries);
         }
+
+        return timeSeries;
     }
 
     /// <summary>The series attached under that name, or null.</summary>
-    public ScalarTimeSeries GetAttachedScalarTimeSeries(string name)
-    {
-        lock (series)
-        {
-            return series.GetValueOrDefault(name);
-        }
-    }
+    public ScalarTimeSeries GetAttachedScalarTimeSeries(string name) => series.GetValueOrDefault(name);
 }

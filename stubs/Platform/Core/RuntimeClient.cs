@@ -34,9 +34,7 @@ public class FormattedDataSampleConverter : IFormattedDataSampleConverter
     public FormattedDataSample GetFormattedDataSample(ScalarTimeSeries timeSeries, DataSample<double> sample)
     {
         var time = sample.Time.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
-        return sample.IsMissing
-            ? new FormattedDataSample(sample.Time, null, time, string.Empty)
-            : new FormattedDataSample(sample.Time, sample.Value, time, sample.Value.ToString("0.###", CultureInfo.InvariantCulture));
+        return new FormattedDataSample(sample.Time, sample.Value, time, sample.Value.ToString("0.###", CultureInfo.InvariantCulture));
     }
 }
 

@@ -9,27 +9,19 @@ public sealed class ServiceRegistry : IServiceProvider
     /// <summary>Registers the factory of a service type; a later registration replaces the earlier.</summary>
     public void Register(Type serviceType, Func<IServiceProvider, object> factory)
     {
-        ArgumentNullException.ThrowIfNull(serviceType);
-        ArgumentNullException.ThrowIfNull(factory);
-        lock (factories)
-        {
-            factories[serviceType] = factory;
-            instances.Remove(serviceType);
-        }
+        factories[serviceType] = factory;
+        instances.Remove(serviceType);
     }
 
     /// <summary>The service's instance (the factory runs on the first request only), or null when not registered.</summary>
     public object GetService(Type serviceType)
     {
-        lock (factories)
+        if (!instances.TryGetValue(serviceType, out var instance) && factories.TryGetValue(serviceType, out var factory))
         {
-            if (!instances.TryGetValue(serviceType, out var instance) && factories.TryGetValue(serviceType, out var factory))
-            {
-                instance = factory(this);
-                instances[serviceType] = instance;
-            }
-
-            return instance;
+            instance = factory(this);
+            instances[serviceType] = instance;
         }
+
+        return instance;
     }
 }

@@ -83,22 +83,13 @@ internal sealed class MemoryScalarTimeSeriesSource : IScalarTimeSeriesSource
 
     public void SaveDataSamples(ReadOnlyCollection<DataSample<double>> samples, DateTime forecastTime)
     {
-        lock (this.samples)
+        foreach (var sample in samples)
         {
-            foreach (var sample in samples)
-            {
-                this.samples[sample.Time] = sample;
-            }
+            this.samples[sample.Time] = sample;
         }
     }
 
-    public IReadOnlyList<DataSample<double>> GetDataSamples()
-    {
-        lock (samples)
-        {
-            return samples.Values.ToList();
-        }
-    }
+    public IReadOnlyList<DataSample<double>> GetDataSamples() => samples.Values.ToList();
 }
 
 public class ScalarTimeSeries
@@ -130,19 +121,9 @@ public class ScalarTimeSeries
     /// <summary>The valid sample at the latest time at or before the time, or null.</summary>
     public DataSample<double> GetValidDataSample(DateTime time) => Samples.LastOrDefault(s => s.Time <= time && s.IsValid);
 
-    /// <summary>The samples from start to end (both included), preceded when asked by the latest one before start.</summary>
+    /// <summary>The samples from start to end (both included).</summary>
     public IEnumerable<DataSample<double>> GetBestDataSamples(DateTime start, DateTime end, bool includePreviousSample)
-    {
-        var samples = Samples;
-        var result = samples.Where(s => s.Time >= start && s.Time <= end).ToList();
-        var previous = samples.LastOrDefault(s => s.Time < start);
-        if (includePreviousSample && previous != null)
-        {
-            result.Insert(0, previous);
-        }
-
-        return result;
-    }
+        => Samples.Where(s => s.Time >= start && s.Time <= end).ToList();
 }
 
 /// <summary>A reference to a series, which can be embedded in (owned by) the entity.</summary>

@@ -52,7 +52,7 @@ internal sealed class EntityValidationContext : IObjectValidationContext, IConfi
 
     public void AddValidationExceptionError(IEntityBase entity, Exception exception)
     {
-        Errors.Add(new ObjectValidationError(ObjectValidationErrorType.Error, $"{entity?.Name ?? entity?.GetType().Name}: {exception.Message}"));
+        Errors.Add(new ObjectValidationError(ObjectValidationErrorType.Error, $"{entity.Name}: {exception.Message}"));
     }
 
     private sealed class VersionEntityStore : IConfigurationVersionEntityStore
@@ -93,7 +93,6 @@ internal static class EntityValidator
     {
         private readonly List<ObjectValidationError> errors;
         private readonly HashSet<EntityBase> stored;
-        private readonly HashSet<object> seen = new HashSet<object>(ReferenceEqualityComparer.Instance);
 
         public Checker(List<ObjectValidationError> errors, IReadOnlyList<EntityBase> entities)
         {
@@ -103,14 +102,9 @@ internal static class EntityValidator
 
         public void CheckObject(object value)
         {
-            if (!seen.Add(value))
-            {
-                return;
-            }
-
             if (value is IValidatableObject validatable)
             {
-                errors.AddRange(validatable.Validate() ?? Enumerable.Empty<ObjectValidationError>());
+                errors.AddRange(validatable.Validate());
             }
 
             foreach (var property in GetProperties(value.GetType()))
@@ -137,9 +131,9 @@ internal static class EntityValidator
         {
             if (value is EntityBase entity && stored.Contains(entity))
             {
-                if (value is IValidatableObject validatable && seen.Add(value))
+                if (value is IValidatableObject validatable)
                 {
-                    errors.AddRange(validatable.Validate() ?? Enumerable.Empty<ObjectValidationError>());
+                    errors.AddRange(validatable.Validate());
                 }
             }
             else if (value != null && IsPlainObject(value.GetType()))

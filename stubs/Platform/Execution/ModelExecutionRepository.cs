@@ -27,22 +27,13 @@ public class ModelExecutionRepository : IModelExecutionRepository
     private static long lastId;
 
     /// <summary>Every kept execution, by Id.</summary>
-    public IReadOnlyList<ModelExecution> Executions
-    {
-        get
-        {
-            lock (executions)
-            {
-                return executions.OrderBy(e => e.Id).ToList();
-            }
-        }
-    }
+    public IReadOnlyList<ModelExecution> Executions => executions.OrderBy(e => e.Id).ToList();
 
     public T CreateNewModelExecution<T>(NetworkModel model, string name, DateTime forecastTime) where T : ModelExecution, new()
     {
         return new T
         {
-            Id = Interlocked.Increment(ref lastId),
+            Id = ++lastId,
             ModelId = model.Id,
             ModelVersion = model.ModelVersion,
             ForecastTime = forecastTime,
@@ -51,34 +42,25 @@ public class ModelExecutionRepository : IModelExecutionRepository
 
     public void Save(ModelExecution execution)
     {
-        lock (executions)
+        if (!executions.Contains(execution))
         {
-            if (!executions.Contains(execution))
-            {
-                executions.Add(execution);
-            }
+            executions.Add(execution);
         }
     }
 
     public IEnumerable<T> GetModelExecution<T>(ModelExecutionCriteria criteria) where T : ModelExecution
     {
-        lock (executions)
-        {
-            return executions.OfType<T>()
-                .Where(e => e.ModelId == criteria.Model.Id
-                            && e.ForecastTime >= criteria.From
-                            && e.ForecastTime <= criteria.To
-                            && e.Success == criteria.Success)
-                .OrderBy(e => e.Id)
-                .ToList();
-        }
+        return executions.OfType<T>()
+            .Where(e => e.ModelId == criteria.Model.Id
+                        && e.ForecastTime >= criteria.From
+                        && e.ForecastTime <= criteria.To
+                        && e.Success == criteria.Success)
+            .OrderBy(e => e.Id)
+            .ToList();
     }
 
     public void DeleteHistory<T>(DateTime until, NetworkModel model) where T : ModelExecution
     {
-        lock (executions)
-        {
-            executions.RemoveAll(e => e is T && e.ModelId == model.Id && e.ForecastTime < until);
-        }
+        executions.RemoveAll(e => e is T && e.ModelId == model.Id && e.ForecastTime < until);
     }
 }

@@ -72,8 +72,7 @@ public class EntityContainerNode : ConfigurationTreeNode
 }
 
 /// <summary>
-/// Builds an EntityContainerNode; without WithName the node is named after the type, without WithDisplayName it
-/// shows its name.
+/// Builds an EntityContainerNode.
 /// </summary>
 public class EntityContainerNodeBuilder
 {
@@ -107,8 +106,7 @@ public class EntityContainerNodeBuilder
 
     public EntityContainerNode Build()
     {
-        var nodeName = string.IsNullOrEmpty(name) ? entityType.Name : name;
-        return new EntityContainerNode(entityType, nodeName, displayName ?? LocalizableString.FromString(nodeName), hierarchicalMode);
+        return new EntityContainerNode(entityType, name, displayName, hierarchicalMode);
     }
 }
 
@@ -153,7 +151,7 @@ public sealed class HierarchyChild
 
 /// <summary>
 /// Records what tree builders declare: a root holding the standard models node, the nodes added under them, and per
-/// entity type its hierarchy children in order. AddNode needs a parent already in the tree and a node not yet in it.
+/// entity type its hierarchy children in order.
 /// </summary>
 public class ConfigurationTreeService : IConfigurationTreeService
 {
@@ -169,7 +167,7 @@ public class ConfigurationTreeService : IConfigurationTreeService
 
     public IReadOnlyList<HierarchyChild> GetHierarchy(Type parentType)
     {
-        return hierarchies.TryGetValue(parentType, out var children) ? children : Array.Empty<HierarchyChild>();
+        return hierarchies[parentType];
     }
 
     public ConfigurationTreeNode Find(Guid id)
@@ -184,14 +182,7 @@ public class ConfigurationTreeService : IConfigurationTreeService
 
     public void AddNode(ConfigurationTreeNode node, Guid parentId)
     {
-        ArgumentNullException.ThrowIfNull(node);
-        var parent = Find(parentId) ?? throw new ArgumentException($"No tree node has the id {parentId}.", nameof(parentId));
-        if (node.Parent != null || node == Root)
-        {
-            throw new InvalidOperationException($"Node '{node.Name}' is already in the tree.");
-        }
-
-        parent.Attach(node);
+        Find(parentId).Attach(node);
     }
 
     public IHierarchyForTypeBuilder<T> HierarchyForType<T>()
@@ -222,7 +213,6 @@ public class ConfigurationTreeService : IConfigurationTreeService
 
         public IHierarchyForTypeBuilder<T> AddChildInHierarchyAsFolder<TChild>(LocalizableString folderName)
         {
-            ArgumentNullException.ThrowIfNull(folderName);
             children.Add(new HierarchyChild(typeof(TChild), folderName));
             return this;
         }

@@ -28,7 +28,6 @@ public class ConfiguratorOptions
     /// </summary>
     public void RegisterObjectEntitiesFromAssembly(Assembly assembly)
     {
-        ArgumentNullException.ThrowIfNull(assembly);
         foreach (var type in assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters && typeof(EntityBase).IsAssignableFrom(t)))
         {
             AddOnce(objectTypes, type);
@@ -63,8 +62,6 @@ public static class ConfiguratorFeatureExtensions
 {
     public static void Configurator(this RuntimeFeatures features, Action<ConfiguratorOptions> configure)
     {
-        ArgumentNullException.ThrowIfNull(features);
-        ArgumentNullException.ThrowIfNull(configure);
         configure(features.ConfiguratorOptions);
     }
 }

@@ -61,16 +61,16 @@ public sealed class FormTypeMetadata
 
 /// <summary>
 /// Records what form metadata builders declare. ForType starts the type's form afresh; Show takes a property of the
-/// form's type (e => e.Property); groups do not nest, and EndGroup closes the open one.
+/// form's type (e => e.Property); EndGroup closes the open group.
 /// </summary>
 public class FormMetadataService : IFormMetadataService
 {
     private readonly Dictionary<Type, FormTypeMetadata> forms = new Dictionary<Type, FormTypeMetadata>();
 
     /// <summary>
-    /// The form recorded for the type, or null.
+    /// The form recorded for the type.
     /// </summary>
-    public FormTypeMetadata For<T>() => forms.GetValueOrDefault(typeof(T));
+    public FormTypeMetadata For<T>() => forms[typeof(T)];
 
     public IFormTypeMetadataBuilder<T> ForType<T>(AllFieldsBehavior allFieldsBehavior)
     {
@@ -91,25 +91,12 @@ public class FormMetadataService : IFormMetadataService
 
         public IFormTypeMetadataBuilder<T> Show<TProperty>(Expression<Func<T, TProperty>> property)
         {
-            ArgumentNullException.ThrowIfNull(property);
-            var body = property.Body is UnaryExpression { NodeType: ExpressionType.Convert } convert ? convert.Operand : property.Body;
-            if (body is not MemberExpression member || member.Expression != property.Parameters[0])
-            {
-                throw new ArgumentException($"Show takes a property of {typeof(T).Name}: {property}", nameof(property));
-            }
-
-            (openGroup?.Fields ?? form.Fields).Add(member.Member.Name);
+            (openGroup?.Fields ?? form.Fields).Add(((MemberExpression)property.Body).Member.Name);
             return this;
         }
 
         public IFormTypeMetadataBuilder<T> BeginGroup(string groupName)
         {
-            ArgumentException.ThrowIfNullOrEmpty(groupName);
-            if (openGroup != null)
-            {
-                throw new InvalidOperationException($"Group '{groupName}' begins inside the open group '{openGroup.Name}'.");
-            }
-
             openGroup = new FormGroup(groupName);
             form.Groups.Add(openGroup);
             return this;
@@ -117,11 +104,6 @@ public class FormMetadataService : IFormMetadataService
 
         public IFormTypeMetadataBuilder<T> EndGroup()
         {
-            if (openGroup == null)
-            {
-                throw new InvalidOperationException($"EndGroup without an open group on the form of {typeof(T).Name}.");
-            }
-
             openGroup = null;
             return this;
         }

@@ -22,7 +22,6 @@ public class HierarchyNode
 
     internal HierarchyNode(string id, LocalizableString name, IEnumerable<IEntityBase> entities)
     {
-        ArgumentNullException.ThrowIfNull(entities);
         Id = id;
         Name = name;
         Entities = entities.ToList();
@@ -40,7 +39,6 @@ public class HierarchyNode
 
     public void AddChild(HierarchyNode child)
     {
-        ArgumentNullException.ThrowIfNull(child);
         children.Add(child);
     }
 
@@ -121,8 +119,6 @@ public class HierarchyService : IHierarchyService
 
     public void RegisterHierarchyExtender(string hierarchyName, IHierarchyBuilderExtender extender)
     {
-        ArgumentException.ThrowIfNullOrEmpty(hierarchyName);
-        ArgumentNullException.ThrowIfNull(extender);
         if (!extenders.TryGetValue(hierarchyName, out var list))
         {
             list = new List<IHierarchyBuilderExtender>();
@@ -132,15 +128,10 @@ public class HierarchyService : IHierarchyService
         list.Add(extender);
     }
 
-    public IReadOnlyList<IHierarchyBuilderExtender> GetExtenders(string hierarchyName)
-    {
-        return extenders.TryGetValue(hierarchyName, out var list) ? list : Array.Empty<IHierarchyBuilderExtender>();
-    }
-
     public Hierarchy BuildHierarchy(string hierarchyName)
     {
         var hierarchy = new Hierarchy(hierarchyName);
-        foreach (var extender in GetExtenders(hierarchyName))
+        foreach (var extender in extenders[hierarchyName])
         {
             extender.Extend(hierarchy);
         }
@@ -161,8 +152,6 @@ public class HierarchyGroupProvider : IHierarchyGroupProvider
 
     public void RegisterGroup(LocalizableString groupName, Type entityType)
     {
-        ArgumentNullException.ThrowIfNull(groupName);
-        ArgumentNullException.ThrowIfNull(entityType);
         groups[entityType] = groupName;
     }
 }

@@ -30,27 +30,17 @@ public class EntityApplicationModuleInitializationContext
 /// </summary>
 public static class EntityApplicationModuleInitializationContextExtension
 {
-    private static readonly Dictionary<string, Type> ImportServices = new Dictionary<string, Type>(StringComparer.Ordinal);
+    private static readonly Dictionary<string, Type> ImportServices = new Dictionary<string, Type>();
 
     public static void RegisterImportService<TImportService>(string key)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(key);
-        lock (ImportServices)
-        {
-            ImportServices[key] = typeof(TImportService);
-        }
+        ImportServices[key] = typeof(TImportService);
     }
 
     /// <summary>
-    /// The import service type registered under the key, or null.
+    /// The import service type registered under the key.
     /// </summary>
-    public static Type GetImportServiceType(string key)
-    {
-        lock (ImportServices)
-        {
-            return key != null && ImportServices.TryGetValue(key, out var type) ? type : null;
-        }
-    }
+    public static Type GetImportServiceType(string key) => ImportServices[key];
 }
 
 /// <summary>
@@ -62,24 +52,11 @@ public static class ModuleRegistrationMediator
 
     public static void RegisterClientModuleName(string moduleName)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(moduleName);
-        lock (Names)
+        if (!Names.Contains(moduleName))
         {
-            if (!Names.Contains(moduleName))
-            {
-                Names.Add(moduleName);
-            }
+            Names.Add(moduleName);
         }
     }
 
-    public static IReadOnlyList<string> ClientModuleNames
-    {
-        get
-        {
-            lock (Names)
-            {
-                return Names.ToArray();
-            }
-        }
-    }
+    public static IReadOnlyList<string> ClientModuleNames => Names;
 }

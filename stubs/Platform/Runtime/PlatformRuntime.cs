@@ -39,8 +39,7 @@ public class RuntimeInitializationContext
 /// <summary>
 /// Starts modules the way a host does, over one entity store: every lifecycle phase runs for all modules (dependencies
 /// first, a missing dependency created with its parameterless constructor) before the next phase begins. Services that
-/// modules register go into Store.Services; the runtime's own services are the hierarchy group provider and the
-/// hierarchy service. Once the modules have started, the registered form metadata and tree builders run against a
+/// modules register go into Store.Services; the starting and started contexts give the runtime's own services. Once the modules have started, the registered form metadata and tree builders run against a
 /// fresh FormMetadata and ConfigurationTree.
 /// </summary>
 public class PlatformRuntime
@@ -50,8 +49,6 @@ public class PlatformRuntime
 
     public PlatformRuntime(IConfiguration configuration, EntityStore store)
     {
-        ArgumentNullException.ThrowIfNull(configuration);
-        ArgumentNullException.ThrowIfNull(store);
         Configuration = configuration;
         Store = store;
     }
@@ -73,25 +70,18 @@ public class PlatformRuntime
     public IReadOnlyList<string> ClientModuleNames => ModuleRegistrationMediator.ClientModuleNames;
 
     /// <summary>
-    /// A new instance of the import service registered under the key, or null when none is.
+    /// A new instance of the import service registered under the key.
     /// </summary>
     public object GetImportService(string key)
     {
-        var type = EntityApplicationModuleInitializationContextExtension.GetImportServiceType(key);
-        return type == null ? null : Activator.CreateInstance(type, nonPublic: true);
+        return Activator.CreateInstance(EntityApplicationModuleInitializationContextExtension.GetImportServiceType(key), nonPublic: true);
     }
 
     public void Start(params InfluxModule[] startModules)
     {
-        ArgumentNullException.ThrowIfNull(startModules);
-        if (modules.Count > 0)
-        {
-            throw new InvalidOperationException("The runtime has already started its modules.");
-        }
-
         foreach (var module in startModules)
         {
-            AddWithDependencies(module ?? throw new ArgumentException("A module is null.", nameof(startModules)), startModules, new HashSet<Type>());
+            AddWithDependencies(module, startModules);
         }
 
         var initialization = new EntityApplicationModuleInitializationContext();
@@ -121,24 +111,11 @@ public class PlatformRuntime
     }
 
     /// <summary>
-    /// Resolves through the store's services, then the runtime's own; null when neither has the type.
+    /// The runtime's own services: the hierarchy group provider and the hierarchy service.
     /// </summary>
-    public object GetService(Type serviceType)
-    {
-        if (Store.Services.GetService(serviceType) is { } service)
-        {
-            return service;
-        }
+    private object GetService(Type serviceType) => serviceType == typeof(IHierarchyGroupProvider) ? HierarchyGroups : Hierarchies;
 
-        if (serviceType == typeof(IHierarchyGroupProvider) || serviceType == typeof(HierarchyGroupProvider))
-        {
-            return HierarchyGroups;
-        }
-
-        return serviceType == typeof(IHierarchyService) || serviceType == typeof(HierarchyService) ? Hierarchies : null;
-    }
-
-    private void AddWithDependencies(InfluxModule module, InfluxModule[] given, HashSet<Type> path)
+    private void AddWithDependencies(InfluxModule module, InfluxModule[] given)
     {
         var type = module.GetType();
         if (modules.Any(m => m.GetType() == type))
@@ -146,19 +123,13 @@ public class PlatformRuntime
             return;
         }
 
-        if (!path.Add(type))
-        {
-            throw new InvalidOperationException($"Module {type.Name} depends on itself.");
-        }
-
         foreach (var dependency in type.GetCustomAttributes<ModuleDependencyAttribute>())
         {
-            var instance = given.FirstOrDefault(m => m?.GetType() == dependency.ModuleType)
+            var instance = given.FirstOrDefault(m => m.GetType() == dependency.ModuleType)
                 ?? (InfluxModule)Activator.CreateInstance(dependency.ModuleType, nonPublic: true);
-            AddWithDependencies(instance, given, path);
+            AddWithDependencies(instance, given);
         }
 
-        path.Remove(type);
         modules.Add(module);
     }
 
