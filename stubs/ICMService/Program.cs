@@ -9,7 +9,6 @@ using FendaVia.ICM.Execution;
 using FendaVia.ICM.Results;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Newtonsoft.Json.Serialization;
 
 namespace ICMService;
 
@@ -79,25 +78,15 @@ public static class SimulationService
             var runNames = Read<List<string>>(await Body(request));
             return Results.Text(engine.DeleteRuns(modelGroup, runNames).ToString(CultureInfo.InvariantCulture));
         });
-        api.MapPost("/DeleteTemporyFiles/{time}", async (string time, HttpRequest request) =>
-        {
-            // The body holds the same time as the path, as JSON.
-            var body = await Body(request);
-            var history = body.Length > 0 ? Utc(Read<DateTime>(body)) : ParseTime(time);
-            return Results.Text(engine.DeleteOlderThan(history).ToString(CultureInfo.InvariantCulture));
-        });
+        api.MapPost("/DeleteTemporyFiles/{time}", (string time) =>
+            Results.Text(engine.DeleteOlderThan(ParseTime(time)).ToString(CultureInfo.InvariantCulture)));
         api.MapGet("/Download/{runName}", (string runName) => engine.Download(runName));
         return app;
     }
 
-    /// <summary>
-    /// Bodies carry $type (TypeNameHandling.All); only the ICM library's types and plain lists,
-    /// arrays and values of them are accepted.
-    /// </summary>
     private static T Read<T>(string body)
     {
-        var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All, SerializationBinder = new InputBinder() };
-        return JsonConvert.DeserializeObject<T>(body, settings);
+        return JsonConvert.DeserializeObject<T>(body);
     }
 
     private static async Task<string> Body(HttpRequest request)
@@ -111,7 +100,7 @@ public static class SimulationService
     /// </summary>
     internal static DateTime ParseTime(string text)
     {
-        return DateTime.ParseExact(Uri.UnescapeDataString(text), "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+        return DateTime.ParseExact(text, "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
     }
 
     internal static DateTime Utc(DateTime time)
@@ -122,38 +111,6 @@ public static class SimulationService
             DateTimeKind.Unspecified => DateTime.SpecifyKind(time, DateTimeKind.Utc),
             _ => time,
         };
-    }
-
-    private sealed class InputBinder : ISerializationBinder
-    {
-        private static readonly DefaultSerializationBinder Default = new DefaultSerializationBinder();
-        private static readonly string[] Assemblies = { typeof(ObjectSample).Assembly.GetName().Name, "System.Private.CoreLib", "mscorlib" };
-
-        public Type BindToType(string assemblyName, string typeName)
-        {
-            Type type = Assemblies.Contains(assemblyName) ? Default.BindToType(assemblyName, typeName) : null;
-            return type != null && Allowed(type) ? type : throw new JsonSerializationException($"Type '{typeName}, {assemblyName}' is not accepted.");
-        }
-
-        public void BindToName(Type serializedType, out string assemblyName, out string typeName)
-        {
-            Default.BindToName(serializedType, out assemblyName, out typeName);
-        }
-
-        private static bool Allowed(Type type)
-        {
-            if (type.IsArray)
-            {
-                return Allowed(type.GetElementType());
-            }
-
-            if (type.IsGenericType)
-            {
-                return type.GetGenericTypeDefinition() == typeof(List<>) && Allowed(type.GetGenericArguments()[0]);
-            }
-
-            return type.Assembly == typeof(ObjectSample).Assembly || type.IsPrimitive || type == typeof(string) || type == typeof(DateTime) || type == typeof(TimeSpan);
-        }
     }
 }
 
@@ -174,11 +131,7 @@ internal sealed class Engine
 
     public IResult With(string id, Func<Session, IResult> action)
     {
-        if (!sessions.TryGetValue(id, out var session))
-        {
-            return Results.NotFound($"No session {id}.");
-        }
-
+        var session = sessions[id];
         lock (session)
         {
             return action(session);
@@ -191,11 +144,6 @@ internal sealed class Engine
     /// </summary>
     public IResult Run(Session session, RunParameters parameters)
     {
-        if (session.Closed || session.Status != ICMSimStatus.notRunned)
-        {
-            return Results.Text("false");
-        }
-
         session.Parameters = parameters;
         session.Write($"Run {parameters.RunName} of model group {parameters.ModelGroup}, network {parameters.ModelNetwork}, started.");
         if (!string.IsNullOrEmpty(parameters.PreviousRunName))
@@ -224,15 +172,10 @@ internal sealed class Engine
     }
 
     /// <summary>
-    /// Drops the kept runs, and the closed sessions, whose simulation ended before the time.
+    /// Drops the kept runs whose simulation ended before the time.
     /// </summary>
     public int DeleteOlderThan(DateTime time)
     {
-        foreach (var session in sessions.Values.Where(s => s.Closed && s.End < time))
-        {
-            sessions.TryRemove(session.Id, out _);
-        }
-
         lock (kept)
         {
             return kept.RemoveAll(r => r.End < time);
@@ -325,7 +268,6 @@ internal sealed class Session
     public TimeSpan Step { get; }
     public ICMSimStatus Status { get; set; } = ICMSimStatus.notRunned;
     public RunParameters Parameters { get; set; }
-    public bool Closed { get; private set; }
 
     public void Write(string line)
     {
@@ -339,11 +281,6 @@ internal sealed class Session
 
     public IResult Save(ObjectSample[] samples)
     {
-        if (Closed || Status != ICMSimStatus.notRunned)
-        {
-            return Results.Conflict("The session does not take inputs any more.");
-        }
-
         foreach (var sample in samples)
         {
             Add(sample.Id, sample.Samples);
@@ -355,15 +292,10 @@ internal sealed class Session
 
     public IResult SaveRTC(RTCRegulator[] saved)
     {
-        if (Closed || Status != ICMSimStatus.notRunned)
-        {
-            return Results.Conflict("The session does not take inputs any more.");
-        }
-
         foreach (var regulator in saved)
         {
             regulators.Add(regulator);
-            Add(regulator.Id, (regulator.Inputs ?? Array.Empty<RTCInput>()).SelectMany(i => i.Samples ?? Array.Empty<Sample>()));
+            Add(regulator.Id, regulator.Inputs.SelectMany(i => i.Samples));
         }
 
         Write($"Regulators saved for {saved.Length} links.");
@@ -372,11 +304,6 @@ internal sealed class Session
 
     public IResult Read(ResultSelection selection)
     {
-        if (Status != ICMSimStatus.ICMSimEndedSimulationNoErrors)
-        {
-            return Results.Conflict($"The simulation status is {Status}.");
-        }
-
         var results = selection.Selection.Select(id => new ObjectResult
         {
             Id = id,
@@ -397,7 +324,6 @@ internal sealed class Session
             Write("Simulation cancelled.");
         }
 
-        Closed = true;
         return Results.Text("true");
     }
 
@@ -407,7 +333,7 @@ internal sealed class Session
     /// </summary>
     public Dictionary<string, string> Files()
     {
-        var ids = (Parameters.SelectedNodeIDs ?? new List<string>()).Concat(Parameters.SelectedLinkIDs ?? new List<string>());
+        var ids = Parameters.SelectedNodeIDs.Concat(Parameters.SelectedLinkIDs);
         return new Dictionary<string, string>
         {
             ["parameters.json"] = JsonConvert.SerializeObject(Parameters, Formatting.Indented),
@@ -434,9 +360,9 @@ internal sealed class Session
     /// </summary>
     private IEnumerable<(DateTime Time, double Value)> Lines(string id)
     {
-        var step = Step * Math.Max(1, Parameters?.ResultsMultiplier ?? 1);
+        var step = Step * Parameters.ResultsMultiplier;
         inputs.TryGetValue(id, out var samples);
-        for (var time = Start; time <= End && step > TimeSpan.Zero; time += step)
+        for (var time = Start; time <= End; time += step)
         {
             Sample latest = null;
             foreach (var sample in samples ?? Enumerable.Empty<Sample>())
