@@ -8,18 +8,18 @@ using Xunit;
 
 namespace FendaVia.Influx.ICM.Tests;
 
-/// <summary>Network import (issue 2): ICMImportService.Update over the platform's import context and store.</summary>
+/// <summary>Network import: ICMImportService.Update over the platform's import context and store.</summary>
 public class ImportTests
 {
     private static readonly string[] Network =
     {
-        "Type,NameId,CoordinateX,CoordinateY,FloodLevel,UpStreamNodeName,DownStreamNodeName,Length,Height,UpStreamInvertLevel,DsStreamInvertLevel,Crest,MinHeight,MaxHeight,MaxOpening",
+        "Type,NameId,CoordinateX,CoordinateY,FloodLevel,UpStreamNodeName,DownStreamNodeName,Length,Height,UpStreamInvertLevel,DsStreamInvertLevel,Crest,MinHeight,MaxHeight,MaxOpening,InitialValue",
         "Manhole,N1,700000,6600000,12.5",
         "Outfall,N2,652469,6861681,10",
         "Storage,N3,700100,6600100,11",
         "Pond,N4,700200,6600200,9",
         "Conduit,C1,,,,N1,N2,120,900,10.5,10.2",
-        "Weir,W1,,,,N2,N3,,,,,8.5,0.5,2",
+        "Weir,W1,,,,N2,N3,,,,,8.5,0.5,2,,0.7", // a weir has no InitialValue: the cell is skipped
         "Sluice,S1,,,,N3,N4,,,,,,,,1.5",
         "FixPmp,P1,,,,N4,N1",
         "Orific,O1,,,,N1,N3",

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace FendaVia.Influx.ICM.Tests;
 
-/// <summary>Save hooks, sewer profile and link end-node lookup (issue 5, items 3 to 5) on an imported model.</summary>
+/// <summary>Save hooks, sewer profile and link end-node lookup on an imported model.</summary>
 public class ModelTests
 {
     private static readonly string[] Network =

@@ -17,7 +17,7 @@ using Xunit;
 namespace FendaVia.Influx.ICM.Tests;
 
 /// <summary>
-/// Real-time control (issue 5, item 1): dynamic rules under the model and equipment constraints mapped to its links become
+/// Real-time control: dynamic rules under the model and equipment constraints mapped to its links become
 /// control rules, are merged and are sent as RTC regulators; the service's results for a regulated link follow them.
 /// </summary>
 public class RtcTests

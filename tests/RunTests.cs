@@ -17,7 +17,7 @@ using Xunit;
 namespace FendaVia.Influx.ICM.Tests;
 
 /// <summary>
-/// Simulation runs (issue 4) of an imported model against the service stand-in: scheduled, manual and offline runs, run
+/// Simulation runs of an imported model against the service stand-in: scheduled, manual and offline runs, run
 /// download and the error paths. The module's web client is wrapped to record what the runs send and read.
 /// </summary>
 public class RunTests

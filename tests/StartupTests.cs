@@ -13,7 +13,7 @@ using Xunit;
 namespace FendaVia.Influx.ICM.Tests;
 
 /// <summary>
-/// Issue 3, jobs 1-4: what ICMModule registers when the platform runtime starts it, and what the platform then
+/// Start-up: what ICMModule registers when the platform runtime starts it, and what the platform then
 /// builds from those registrations.
 /// </summary>
 public class StartupTests

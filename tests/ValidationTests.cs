@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FendaVia.Influx.ICM.Tests;
 
-/// <summary>Validation (issue 5, item 2): the platform validates an entity with its hooks and its properties' attributes.</summary>
+/// <summary>Validation: the platform validates an entity with its hooks and its properties' attributes.</summary>
 public class ValidationTests
 {
     private static readonly string[] Network =

@@ -2,7 +2,7 @@
 namespace FendaVia.ICM.Entities;
 
 /// <summary>
-/// Node kinds; the order matches the module's TypeNode, whose values are copied by number.
+/// Node kinds, in the member order of the module's TypeNode.
 /// </summary>
 public enum NodeType
 {
@@ -13,7 +13,7 @@ public enum NodeType
 }
 
 /// <summary>
-/// Link kinds; the order matches the module's TypeLink, whose values are copied by number.
+/// Link kinds, in the member order of the module's TypeLink.
 /// </summary>
 public enum LinkType
 {

@@ -46,67 +46,35 @@ public class ICMProject
     public List<Link> Links { get; } = new List<Link>();
 
     /// <summary>
-    /// Throws FormatException naming the line (1-based) for an unknown type, an unknown column,
-    /// a column the object's class does not have, a malformed number or too many cells.
+    /// Throws FormatException naming the line (1-based) for an unknown type or a malformed number.
+    /// A cell in a column that the object's class does not have is skipped.
     /// </summary>
     public static ICMProject Read(string[] lines)
     {
         var project = new ICMProject();
-        int first = Array.FindIndex(lines, l => !string.IsNullOrWhiteSpace(l));
-        if (first < 0)
-        {
-            return project;
-        }
-
-        string[] header = Split(lines[first]);
+        string[] header = lines[0].Split(',');
         int typeColumn = Array.IndexOf(header, "Type");
-        if (typeColumn < 0)
-        {
-            throw Error(first, "the header has no Type column");
-        }
-
-        foreach (var name in header.Where(h => h != "Type"))
-        {
-            if (!Classes.Values.Any(c => c.GetProperty(name) != null))
-            {
-                throw Error(first, $"unknown column '{name}'");
-            }
-        }
-
-        for (int i = first + 1; i < lines.Length; i++)
+        for (int i = 1; i < lines.Length; i++)
         {
             if (string.IsNullOrWhiteSpace(lines[i]))
             {
                 continue;
             }
 
-            string[] cells = Split(lines[i]);
-            if (cells.Length > header.Length)
+            string[] cells = lines[i].Split(',');
+            if (!Classes.TryGetValue(cells[typeColumn], out var type))
             {
-                throw Error(i, $"{cells.Length} cells for {header.Length} columns");
-            }
-
-            string typeName = typeColumn < cells.Length ? cells[typeColumn] : string.Empty;
-            if (!Classes.TryGetValue(typeName, out var type))
-            {
-                throw Error(i, $"unknown type '{typeName}'");
+                throw new FormatException($"network.csv line {i + 1}: unknown type '{cells[typeColumn]}'.");
             }
 
             var icm = (ICMObject)Activator.CreateInstance(type);
             for (int c = 0; c < cells.Length; c++)
             {
-                if (cells[c].Length == 0)
-                {
-                    continue;
-                }
-
                 PropertyInfo property = type.GetProperty(header[c]);
-                if (property == null)
+                if (cells[c].Length > 0 && property != null)
                 {
-                    throw Error(i, $"{type.Name} has no property '{header[c]}'");
+                    property.SetValue(icm, Convert(cells[c], property.PropertyType, i));
                 }
-
-                property.SetValue(icm, Convert(cells[c], property.PropertyType, i, header[c]));
             }
 
             if (icm is Node node)
@@ -122,7 +90,7 @@ public class ICMProject
         return project;
     }
 
-    private static object Convert(string cell, Type type, int line, string column)
+    private static object Convert(string cell, Type type, int line)
     {
         if (type == typeof(string))
         {
@@ -131,24 +99,14 @@ public class ICMProject
 
         if (type.IsEnum)
         {
-            return Enum.Parse(type, Enum.GetNames(type).First(n => n.Equals(cell, StringComparison.OrdinalIgnoreCase)));
+            return Enum.Parse(type, cell, ignoreCase: true);
         }
 
         if (!double.TryParse(cell, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
         {
-            throw Error(line, $"'{cell}' is not a number for {column}");
+            throw new FormatException($"network.csv line {line + 1}: '{cell}' is not a number.");
         }
 
         return value;
-    }
-
-    private static string[] Split(string line)
-    {
-        return line.TrimStart('\uFEFF').Split(',').Select(c => c.Trim().Trim('"').Trim()).ToArray();
-    }
-
-    private static FormatException Error(int index, string reason)
-    {
-        return new FormatException($"network.csv line {index + 1}: {reason}.");
     }
 }

@@ -2,8 +2,8 @@
 namespace FendaVia.ICM.Results;
 
 /// <summary>
-/// Results are asked for by the first name of each pair and read back by the second; both names of
-/// a pair mean the same result and share one value.
+/// Each result has two names that share one value: results are asked for by the second name of each
+/// pair (NodeDepth ... weirGate) and read back by the first (FloodDepth ... GatePosition).
 /// </summary>
 public enum ICMResultType
 {
