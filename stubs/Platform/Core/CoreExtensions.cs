@@ -19,10 +19,10 @@ namespace FendaVia.Em2s.Core.Common
 
     public static class DateTimeExtensions
     {
-        /// <summary>Rounds the time down to a whole multiple of the period (kept as is for a period that is not positive).</summary>
+        /// <summary>Rounds the time down to a whole multiple of the period.</summary>
         public static DateTime RoundDate(this DateTime date, TimeSpan period)
         {
-            return period <= TimeSpan.Zero ? date : new DateTime(date.Ticks - (date.Ticks % period.Ticks), date.Kind);
+            return new DateTime(date.Ticks - (date.Ticks % period.Ticks), date.Kind);
         }
     }
 }

@@ -48,10 +48,7 @@ public abstract class NetworkModel : InfluxEntity
     {
         var samples = new[] { new DataSample<double>(time, isFault ? 1 : 0) }.ToReadOnlyCollection();
         FaultTimeSeries.Source.SaveDataSamples(samples, time);
-        if (computeDispatcherFactory != null)
-        {
-            using var dispatcher = computeDispatcherFactory.Create($"{Name} fault");
-            dispatcher.AppendObservedAndForecastCompute(samples, time, FaultTimeSeries);
-        }
+        using var dispatcher = computeDispatcherFactory.Create($"{Name} fault");
+        dispatcher.AppendObservedAndForecastCompute(samples, time, FaultTimeSeries);
     }
 }
