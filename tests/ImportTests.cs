@@ -105,6 +105,45 @@ public class ImportTests
     }
 
     [Fact]
+    public void Update_NodeWithoutCoordinates_IsAddedWithoutThem()
+    {
+        Update(("network.csv", new[] { Network[0], "Manhole,N5,,,12" }));
+
+        var node = store.GetChildren<ICMNode>(model).Single();
+        Assert.Equal(("N5", 0d, 0d, 12d), (node.Name, node.CoordinateX, node.CoordinateY, node.FloodLevel));
+    }
+
+    [Fact]
+    public void Update_OfTwoModelsAtOnce_ImportsEachItsOwnNetwork()
+    {
+        var other = TestHost.Start();
+        var otherModel = other.Store.Add(new ICMModel { Name = "Other", Projection = other.Store.Add(new ProjectionSystem(TestHost.Lambert93)) });
+        var otherNetwork = Network.Select(l => l.Replace("N1", "M1")).ToArray();
+
+        for (var i = 0; i < 20; i++)
+        {
+            Parallel.Invoke(
+                () => Update(("network.csv", Network)),
+                () => Assert.IsType<ICMImportService>(other.GetImportService("ICM")).Update(new ImportContext(other.Store), otherModel.Id, TestHost.Zip(("network.csv", otherNetwork))));
+        }
+
+        Assert.Contains(store.GetChildren<ICMNode>(model), n => n.Name == "N1");
+        Assert.Contains(other.Store.GetChildren<ICMNode>(otherModel), n => n.Name == "M1");
+        Assert.DoesNotContain(other.Store.GetChildren<ICMNode>(otherModel), n => n.Name == "N1");
+    }
+
+    [Fact]
+    public void ConduitThroughItsDataContract_KeepsHeightAndInvertLevels()
+    {
+        Update(("network.csv", Network));
+
+        var json = Newtonsoft.Json.JsonConvert.SerializeObject(store.GetChildren<Conduit>(model).Single());
+        var conduit = Newtonsoft.Json.JsonConvert.DeserializeObject<Conduit>(json);
+
+        Assert.Equal((900d, 10.5, 10.2), (conduit.Height, conduit.UpStreamInvertLevel, conduit.DownStreamInvertLevel));
+    }
+
+    [Fact]
     public void Update_WithoutProjection_Throws()
     {
         model.Projection = null;

@@ -143,6 +143,7 @@ public class RtcTests
         Assert.Equal((RangeType.Water_Level, "N1", (double?)0.5, (double?)2, -5d, 1.5), (level.RangeType, level.ObjectId, level.Min, level.Max, level.PID.Proportional, level.Samples.Single().Value));
         var flow = Assert.IsType<RTCPIDInput>(regulators["S1"].Inputs.Single());
         Assert.Equal((RangeType.Flow, "S1", 0.3, -20d), (flow.RangeType, flow.ObjectId, flow.Samples.Single().Value, flow.PID.Proportional));
+        Assert.Equal(((double?)0.05, (double?)0.9), (flow.Min, flow.Max)); // the link's flow bounds
     }
 
     private double Minutes(DateTime time) => (time - slot).TotalMinutes;

@@ -234,6 +234,7 @@ public class RunTests
         Assert.Equal(ICMResources.RainfallModelMustHaveConfiguredOutputs, error.Message);
         Assert.Contains(error.Message, Executions.Single().Errors);
         Assert.Empty(api.Runs);
+        Assert.Single(api.Cancelled); // the session prepared for the run is closed
     }
 
     [Fact]

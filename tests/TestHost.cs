@@ -8,7 +8,7 @@ using ICMService;
 using Microsoft.Extensions.Configuration;
 using Xunit;
 
-// Imports share the module's temp folder and the module keeps the service URL in a static: tests run one at a time.
+// The module keeps the service URL in a static: tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace FendaVia.Influx.ICM.Tests;
@@ -60,7 +60,7 @@ internal static class TestHost
     }
 }
 
-/// <summary>The module's web client, recording the inputs and regulators sent, the runs started, the results read and the logs read.</summary>
+/// <summary>The module's web client, recording the inputs and regulators sent, the runs started, the results read, the logs read and the sessions cancelled.</summary>
 internal sealed class RecordingApi : IICMWebApi
 {
     private readonly ICMWebApi api = new();
@@ -74,6 +74,8 @@ internal sealed class RecordingApi : IICMWebApi
     public List<ResultSelection> Reads { get; } = new();
 
     public List<string> Logs { get; } = new();
+
+    public List<string> Cancelled { get; } = new();
 
     public void Clear()
     {
@@ -121,5 +123,9 @@ internal sealed class RecordingApi : IICMWebApi
         return Logs[^1];
     }
 
-    public void Cancel(string sessionIdentifier) => api.Cancel(sessionIdentifier);
+    public void Cancel(string sessionIdentifier)
+    {
+        Cancelled.Add(sessionIdentifier);
+        api.Cancel(sessionIdentifier);
+    }
 }

@@ -65,15 +65,14 @@ namespace FendaVia.Influx.ICM.Configuration
             if(ICMModel!=null)
             {
                 IEnumerable<string> filesInZip = null;
-                var tempRepository = Path.Combine(InfluxEnvironment.TempDirectory, "ICM_Temp");
+                var tempRepository = Path.Combine(InfluxEnvironment.TempDirectory, "ICM_Temp", Guid.NewGuid().ToString());
 
-                // Create temp folder for unzip the files
+                // Create a temp folder of its own for this update to unzip the files
                 Directory.CreateDirectory(tempRepository);
 
                 try
                 {
-                    // A new Guid name per upload keeps concurrent uploads from writing the same
-                    // zip path inside the shared temp folder.
+                    // The zip is written inside this update's own temp folder.
                     var tempFileName = Path.Combine(tempRepository, $"{Guid.NewGuid().ToString()}.zip");
 
                     File.WriteAllBytes(tempFileName, fileContent);
@@ -176,8 +175,7 @@ namespace FendaVia.Influx.ICM.Configuration
                                 File.Delete(file);
                         }
                     }
-                    // Removes the whole shared ICM_Temp folder with the uploaded zip and anything
-                    // else in it, not just the files from this upload.
+                    // Removes this update's temp folder with the uploaded zip.
                     Directory.Delete(tempRepository,true);
                 }
 

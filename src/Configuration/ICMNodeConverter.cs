@@ -37,12 +37,11 @@ namespace FendaVia.Influx.ICM.Configuration
             // Keeps the base result so a change found there still marks the entity for update.
             bool result = base.ProcessEntity(context, icm, entity);
 
-            // Comparing against a nullable coordinate is true when the source has no value, and
-            // then .Value below throws InvalidOperationException.
-            if (entity.CoordinateX != icm.CoordinateX || entity.CoordinateY != icm.CoordinateY)
+            // A coordinate the source has no value for keeps the stored one.
+            if (entity.CoordinateX != (icm.CoordinateX ?? entity.CoordinateX) || entity.CoordinateY != (icm.CoordinateY ?? entity.CoordinateY))
             {
-                entity.CoordinateX = icm.CoordinateX.Value;
-                entity.CoordinateY = icm.CoordinateY.Value;
+                entity.CoordinateX = icm.CoordinateX ?? entity.CoordinateX;
+                entity.CoordinateY = icm.CoordinateY ?? entity.CoordinateY;
                 result = true;
             }
 
@@ -76,8 +75,9 @@ namespace FendaVia.Influx.ICM.Configuration
                 result = true;
             }
 
-            // The type is written on every call but never sets the result flag, so a type change
-            // alone does not trigger an update. Unmapped node types throw NotSupportedException.
+            // The type is written on every call and a type change sets the result flag. Unmapped
+            // node types throw NotSupportedException.
+            var type = entity.Type;
             switch (icm.Type)
             {
                 case NodeType.Manhole:
@@ -96,7 +96,7 @@ namespace FendaVia.Influx.ICM.Configuration
                     throw new NotSupportedException();
             }
 
-            return result;
+            return result || entity.Type != type;
         }
     }
 }

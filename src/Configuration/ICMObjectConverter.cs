@@ -260,9 +260,8 @@ namespace FendaVia.Influx.ICM.Configuration
                     try
                     {
                         // Collections other than string are copied by Clear and Add into the
-                        // existing target collection instead of being assigned. This branch never
-                        // sets the result flag, so collection changes alone do not trigger an
-                        // update.
+                        // existing target collection instead of being assigned, and the copy sets
+                        // the result flag.
                         if (q.Key.PropertyType.GetInterface(typeof(IEnumerable<>).FullName) != null
                             && q.Key.PropertyType != typeof(string))
                         {
@@ -278,6 +277,8 @@ namespace FendaVia.Influx.ICM.Configuration
                                 {
                                     q.Value.PropertyType.GetMethod("Add").Invoke(targetValue, new object[] { item });
                                 }
+
+                                result = true;
                             }
                         }
                         else if (!object.Equals(targetICMValue, targetInFluxValue))

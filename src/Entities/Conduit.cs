@@ -15,6 +15,7 @@ namespace FendaVia.Influx.ICM.Entities
         /// Gets or sets the conduit height.
         /// </summary>
         /// <value>The conduit height.</value>
+        [DataMember]
         [ConfigurationPersistable]
         public double Height { get; set; }
 
@@ -22,6 +23,7 @@ namespace FendaVia.Influx.ICM.Entities
         /// Gets or sets the upstream invert levels.
         /// </summary>
         /// <value>The upstream invert level.</value>
+        [DataMember]
         [ConfigurationPersistable]
         public double UpStreamInvertLevel { get; set; }
 
@@ -29,6 +31,7 @@ namespace FendaVia.Influx.ICM.Entities
         /// Gets or sets the downstream invert level.
         /// </summary>
         /// <value>The downstream invert level.</value>
+        [DataMember]
         [ConfigurationPersistable]
         public double DownStreamInvertLevel { get; set; }
     }

@@ -560,14 +560,14 @@ public class ICMModel : NetworkModel, IScheduledTask, ITaskWithUserOptions, ISew
 
         var constraintsConfig = context.EntityStore.GetAll<EquipmentConstraints>().Where(e => e.ModelId == Id);  // Get constraint config for current ICM Model
 
-        var invalidIdentifiers = new List<string>();
-
         // The cast relies on GetLinks producing an ICMLink array, which holds because it filters
         // with OfType<ICMLink> before ToArray.
         var icmLinks = (GetLinks(context.EntityStore) as ICMLink[])!;  // Get links of ICM Model
 
         foreach (var currentModelElementConfig in constraintsConfig)  // For each constraint config
         {
+            var invalidIdentifiers = new List<string>();
+
             // Identifier or mnemonic omitted in a mapping
             if (currentModelElementConfig.EquipmentConstraintHydraulicSingleElementRulesMapping.Any(m => string.IsNullOrEmpty(m.ModelEntityIdentifier) || string.IsNullOrEmpty(m.PlantEntityMnemonic)))
             {
@@ -594,9 +594,7 @@ public class ICMModel : NetworkModel, IScheduledTask, ITaskWithUserOptions, ISew
             // If at least one invalid identifier
             if (invalidIdentifiers.Count > 0)
             {
-                // The list of invalid identifiers is never cleared between configurations, so each
-                // later error message repeats the identifiers already reported for earlier
-                // configurations.
+                // Each configuration reports only its own invalid identifiers.
                 context.AddError(new ObjectValidationError(ObjectValidationErrorType.Error, string.Format(ICMResources.InvalidModelIdentifier, string.Join(", ", invalidIdentifiers))));
             }
         }

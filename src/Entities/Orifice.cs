@@ -15,6 +15,7 @@ namespace FendaVia.Influx.ICM.Entities
         /// Gets or sets the diameter.
         /// </summary>
         /// <value>The diameter.</value>
+        [DataMember]
         [ConfigurationPersistable]
         public double Diameter { get; set; }
 
@@ -22,6 +23,7 @@ namespace FendaVia.Influx.ICM.Entities
         /// Gets or sets the invert level.
         /// </summary>
         /// <value>The invert level.</value>
+        [DataMember]
         [ConfigurationPersistable]
         public double InvertLevel { get; set; }
     }

@@ -339,8 +339,8 @@ namespace FendaVia.Influx.ICM.Execution
         }
 
         /// <summary>
-        /// Uses the link's MinHeight and MaxHeight as the bounds for both level and flow rules. The
-        /// link must be dynamic-controllable and have a PID defined.
+        /// Uses the link's MinHeight and MaxHeight as the bounds for level rules and its MinFlow and
+        /// MaxFlow for flow rules. The link must be dynamic-controllable and have a PID defined.
         /// </summary>
         private static RTCPIDInput GetEquipmentConstraintDynamicPidRegulationInput(
             ICMControlableLink link,
@@ -361,8 +361,8 @@ namespace FendaVia.Influx.ICM.Execution
 
             var rtcInput = new RTCPIDInput
             {
-                Min = dynamicLink.MinHeight,
-                Max = dynamicLink.MaxHeight,
+                Min = ruleType == typeof(FlowControlRule) ? dynamicLink.MinFlow : dynamicLink.MinHeight,
+                Max = ruleType == typeof(FlowControlRule) ? dynamicLink.MaxFlow : dynamicLink.MaxHeight,
                 PID = new RTCPID
                 {
                     MeasurementInterval = dynamicLink.PID.MeasurementInterval,

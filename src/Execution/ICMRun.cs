@@ -360,12 +360,22 @@ namespace FendaVia.Influx.ICM.Execution
             var api = context.ServiceProvider.GetService<IICMWebApi>();
             TraceSource.TraceInformation(ICMResources.PrepareSession.FormatInvariantCulture(runName, this.startTime, this.endTime, this.model.TimeStep));
             string sessionIdentifier = api.PrepareSession(runName, this.startTime, this.endTime, this.model.TimeStep, this.model.InputTimeStep);
-            TraceSource.TraceInformation(ICMResources.PrepareInputs.FormatInvariantCulture());
-            progress.ReportProgress(15, string.Format(CultureInfo.CurrentCulture, ICMResources.PrepareInputs));
-            this.PrepareAndSendInputs(context, progress, sessionIdentifier);
-            TraceSource.TraceInformation(ICMResources.PrepareRTC.FormatInvariantCulture());
-            progress.ReportProgress(25, string.Format(CultureInfo.CurrentCulture, ICMResources.PrepareRTC));
-            this.PrepareAndSendRTC(context, progress, sessionIdentifier);
+            try
+            {
+                TraceSource.TraceInformation(ICMResources.PrepareInputs.FormatInvariantCulture());
+                progress.ReportProgress(15, string.Format(CultureInfo.CurrentCulture, ICMResources.PrepareInputs));
+                this.PrepareAndSendInputs(context, progress, sessionIdentifier);
+                TraceSource.TraceInformation(ICMResources.PrepareRTC.FormatInvariantCulture());
+                progress.ReportProgress(25, string.Format(CultureInfo.CurrentCulture, ICMResources.PrepareRTC));
+                this.PrepareAndSendRTC(context, progress, sessionIdentifier);
+            }
+            catch
+            {
+                // The session is closed here, since Execute only closes the sessions it is given.
+                api.Cancel(sessionIdentifier);
+                throw;
+            }
+
             return sessionIdentifier;
         }
 

@@ -53,8 +53,9 @@ namespace FendaVia.Influx.ICM.Configuration.Converter
                 result = true;
             }
 
-            // The type is set on every call but does not set the result flag. Link types with no
-            // mapping throw NotSupportedException.
+            // The type is set on every call and a type change sets the result flag. Link types with
+            // no mapping throw NotSupportedException.
+            var type = entity.Type;
             switch (icm.Type)
             {
                 case LinkType.BrWeir:
@@ -121,7 +122,7 @@ namespace FendaVia.Influx.ICM.Configuration.Converter
                     throw new NotSupportedException();
             }
 
-            return result;
+            return result || entity.Type != type;
         }
 
         /// <summary>
