@@ -65,19 +65,19 @@ namespace FendaVia.Influx.ICM.Configuration
             if(ICMModel!=null)
             {
                 IEnumerable<string> filesInZip = null;
-                var tempRepository = Path.Combine(InfluxEnvironment.TempDirectory, "ICM_Temp", Guid.NewGuid().ToString());
+                var tempFolder = Path.Combine(InfluxEnvironment.TempDirectory, "ICM_Temp", Guid.NewGuid().ToString());
 
                 // Create a temp folder of its own for this update to unzip the files
-                Directory.CreateDirectory(tempRepository);
+                Directory.CreateDirectory(tempFolder);
 
                 try
                 {
                     // The zip is written inside this update's own temp folder.
-                    var tempFileName = Path.Combine(tempRepository, $"{Guid.NewGuid().ToString()}.zip");
+                    var tempFileName = Path.Combine(tempFolder, $"{Guid.NewGuid()}.zip");
 
                     File.WriteAllBytes(tempFileName, fileContent);
 
-                    filesInZip = ZipHelper.UnZipFile(tempFileName, tempRepository);
+                    filesInZip = ZipHelper.UnZipFile(tempFileName, tempFolder);
 
                     var filesToRead = filesInZip.Select(file => new FileInfo(file));
 
@@ -176,7 +176,7 @@ namespace FendaVia.Influx.ICM.Configuration
                         }
                     }
                     // Removes this update's temp folder with the uploaded zip.
-                    Directory.Delete(tempRepository,true);
+                    Directory.Delete(tempFolder,true);
                 }
 
 

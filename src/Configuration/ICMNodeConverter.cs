@@ -56,20 +56,20 @@ namespace FendaVia.Influx.ICM.Configuration
                 latitude = location.Latitude;
             }
 
-            var node = new Location(latitude, longitude);
+            var wgsLocation = new Location(latitude, longitude);
             // Exact double comparison, so any reprojection difference, however small, counts as a
             // change and triggers an update.
-            if (entity.Location == null || (entity.Location.Latitude != node.Latitude || entity.Location.Longitude != node.Longitude))
+            if (entity.Location == null || (entity.Location.Latitude != wgsLocation.Latitude || entity.Location.Longitude != wgsLocation.Longitude))
             {
                 if (entity.Location == null)
                 {
-                    entity.Location = node;
+                    entity.Location = wgsLocation;
                 }
                 else
                 {
                     // Updates the existing Location in place rather than replacing it.
-                    entity.Location.Latitude = node.Latitude;
-                    entity.Location.Longitude = node.Longitude;
+                    entity.Location.Latitude = wgsLocation.Latitude;
+                    entity.Location.Longitude = wgsLocation.Longitude;
                 }
 
                 result = true;

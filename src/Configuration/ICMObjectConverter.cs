@@ -169,19 +169,19 @@ namespace FendaVia.Influx.ICM.Configuration
             var entities = context.AllEntities.Where(e => e.Parent != null && e.Parent.Id == model.Id).ToList().OfType<TInflux>().ToArray();
 
             // Links and nodes are merged, and OfType keeps only those matching TICM.
-            var nodes = project.Links.OfType<TICM>().Union(project.Nodes.OfType<TICM>()).ToList();
+            var icmObjects = project.Links.OfType<TICM>().Union(project.Nodes.OfType<TICM>()).ToList();
 
             // An empty filter means all objects. A non-empty filter matches NameId exactly and
             // case-sensitively.
             if (filter.Length > 0)
             {
-                nodes = nodes.Where(e => filter.Contains(e.NameId)).ToList();
+                icmObjects = icmObjects.Where(e => filter.Contains(e.NameId)).ToList();
             }
 
-            context.ReportMessage(ICMResources.DiscoveredElements.FormatCurrentCulture(nodes.Count, typeof(TInflux).Name));
+            context.ReportMessage(ICMResources.DiscoveredElements.FormatCurrentCulture(icmObjects.Count, typeof(TInflux).Name));
 
             var processedItems = new List<TInflux>();
-            foreach (var icm in nodes)
+            foreach (var icm in icmObjects)
             {
                 string icmUniqueName = GetUniqueName(icm);
                 var related = entities.Where(e => e.UniqueIdentifier == icmUniqueName).ToList();
@@ -193,17 +193,17 @@ namespace FendaVia.Influx.ICM.Configuration
                 }
 
                 TInflux entity = default(TInflux);
-                bool processEntity = false;
+                bool isNewEntity = false;
                 bool resultProcessProperties = false;
                 if (related.Count == 0)
                 {
                     // New entities get the unique name as both Name and UniqueIdentifier, so later
                     // runs match them by UniqueIdentifier.
-                    entity = (TInflux)Activator.CreateInstance(typeof(TInflux));
+                    entity = Activator.CreateInstance<TInflux>();
                     entity.Parent = model;
                     entity.Name = icmUniqueName;
                     entity.UniqueIdentifier = icmUniqueName;
-                    processEntity = true;
+                    isNewEntity = true;
                 }
                 else
                 {
@@ -213,11 +213,11 @@ namespace FendaVia.Influx.ICM.Configuration
                 // Both steps run for every object, so ProcessProperties is never skipped when
                 // ProcessEntity already reported a change.
                 var result = ProcessEntity(context, icm, entity);
-                var n = ProcessProperties(icm, entity);
-                resultProcessProperties = result || n;
+                var propertiesChanged = ProcessProperties(icm, entity);
+                resultProcessProperties = result || propertiesChanged;
 
                 // New entities are only added, never also updated.
-                if (processEntity)
+                if (isNewEntity)
                 {
                     context.AddEntity(entity as EntityBase);
                 }
@@ -251,45 +251,38 @@ namespace FendaVia.Influx.ICM.Configuration
         {
             bool result = false;
             // A null source value is skipped, so it never clears the target.
-            foreach (var q in properties)
+            foreach (var mapping in properties)
             {
-                object targetICMValue = q.Key.GetValue(icm, null);
-                object targetInFluxValue = q.Value.GetValue(entity, null);
+                object targetICMValue = mapping.Key.GetValue(icm, null);
+                object targetInFluxValue = mapping.Value.GetValue(entity, null);
                 if (targetICMValue != null)
                 {
-                    try
+                    // Collections other than string are copied by Clear and Add into the
+                    // existing target collection instead of being assigned, and the copy sets
+                    // the result flag.
+                    if (mapping.Key.PropertyType.GetInterface(typeof(IEnumerable<>).FullName) != null
+                        && mapping.Key.PropertyType != typeof(string))
                     {
-                        // Collections other than string are copied by Clear and Add into the
-                        // existing target collection instead of being assigned, and the copy sets
-                        // the result flag.
-                        if (q.Key.PropertyType.GetInterface(typeof(IEnumerable<>).FullName) != null
-                            && q.Key.PropertyType != typeof(string))
-                        {
-                            var sourceEnumerableType = (IEnumerable)targetICMValue;
+                        var sourceItems = (IEnumerable)targetICMValue;
 
-                            // Equals on collections usually compares references, so the copy tends
-                            // to run every time.
-                            if (!targetICMValue.Equals(targetInFluxValue))
+                        // Equals on collections usually compares references, so the copy tends
+                        // to run every time.
+                        if (!targetICMValue.Equals(targetInFluxValue))
+                        {
+                            object targetValue = mapping.Value.GetValue(entity);
+                            mapping.Value.PropertyType.GetMethod("Clear").Invoke(targetValue, new object[] { });
+                            foreach (object item in sourceItems)
                             {
-                                object targetValue = q.Value.GetValue(entity);
-                                q.Value.PropertyType.GetMethod("Clear").Invoke(targetValue, new object[] { });
-                                foreach (object item in sourceEnumerableType)
-                                {
-                                    q.Value.PropertyType.GetMethod("Add").Invoke(targetValue, new object[] { item });
-                                }
-
-                                result = true;
+                                mapping.Value.PropertyType.GetMethod("Add").Invoke(targetValue, new object[] { item });
                             }
-                        }
-                        else if (!object.Equals(targetICMValue, targetInFluxValue))
-                        {
-                            q.Value.SetValue(entity, targetICMValue, null);
+
                             result = true;
                         }
                     }
-                    catch (Exception)
+                    else if (!object.Equals(targetICMValue, targetInFluxValue))
                     {
-                        throw;
+                        mapping.Value.SetValue(entity, targetICMValue, null);
+                        result = true;
                     }
                 }
             }
