@@ -26,12 +26,11 @@ namespace FendaVia.Influx.ICM.Entities
 			if (LinkReference != null)
 			{
 				//Sluice associated with the rule
-				var tempSluice = entities.OfType<Sluice>().SingleOrDefault(e => e.Id == LinkReference.Id);
-				if (tempSluice != null)
+				var sluice = entities.OfType<Sluice>().SingleOrDefault(e => e.Id == LinkReference.Id);
+				if (sluice != null)
 				{
 					//Regulator of the sluice
-					TypeLink tempRegulatorType = Link.Type;
-					if (tempRegulatorType != TypeLink.VSGATE)
+					if (Link.Type != TypeLink.VSGATE)
 					{
 						string errorMessage = string.Format(CultureInfo.InvariantCulture, ICMResources.RegulatorNotValide, "VSGATE");
 						errors.Add(new ObjectValidationError(ObjectValidationErrorType.Error, errorMessage));

@@ -395,16 +395,13 @@ public class ICMModel : NetworkModel, IScheduledTask, ITaskWithUserOptions, ISew
                     item = sewerConduit;
                     break;
                 case Weir weir:
-                    var sewerGateFromWeir = BuildSewerGateFromWeir(time, totalLength, weir);
-                    item = sewerGateFromWeir;
+                    item = BuildSewerGateFromWeir(time, totalLength, weir);
                     break;
                 case Sluice sluice:
-                    var sewerGateFromSluice = BuildSewerGateFromSluice(time, totalLength, sluice);
-                    item = sewerGateFromSluice;
+                    item = BuildSewerGateFromSluice(time, totalLength, sluice);
                     break;
                 case Orifice orifice:
-                    var sewerGateFromOrifice = BuildSewerGateFromOrifice(totalLength, orifice);
-                    item = sewerGateFromOrifice;
+                    item = BuildSewerGateFromOrifice(totalLength, orifice);
                     break;
                 // Other link types add no section, yet they have already passed the chain and
                 // profile checks above.

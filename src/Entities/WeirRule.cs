@@ -30,12 +30,12 @@ namespace FendaVia.Influx.ICM.Entities
 				if (LinkReference != null)
 				{
 					//Weir associated with the rule
-					var tempWeir = context.EntityStore.OfType<Weir>().SingleOrDefault(e => e.Id == LinkReference.Id);
-					if (tempWeir != null)
+					var weir = context.EntityStore.OfType<Weir>().SingleOrDefault(e => e.Id == LinkReference.Id);
+					if (weir != null)
 					{
 						//Regulator of the weir
-						TypeLink tempRegulatorType = ((Weir)tempWeir).Type;
-						if (tempRegulatorType != TypeLink.VCWEIR && tempRegulatorType != TypeLink.VWWEIR)
+						TypeLink regulatorType = weir.Type;
+						if (regulatorType != TypeLink.VCWEIR && regulatorType != TypeLink.VWWEIR)
 						{
 							string errorMessage = string.Format(CultureInfo.InvariantCulture, ICMResources.RegulatorNotValide, "VCWEIR,VWWEIR");
 							context.AddError(new ObjectValidationError(ObjectValidationErrorType.Error, errorMessage));
