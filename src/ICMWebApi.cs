@@ -28,7 +28,7 @@ internal class ICMWebApi: IICMWebApi
 	public string PrepareSession(string runName, DateTime start, DateTime end, TimeSpan step, TimeSpan inputTimeStep)
 	{
 		string url = ICMEnvironment.Url;
-		var request = $"{url}/api/Execution/Prepare/{runName}/{JsonHelper.ToJsonTime(start)}/{JsonHelper.ToJsonTime(end)}/{step.ToString()}/{inputTimeStep.ToString()}";
+		var request = $"{url}/api/Execution/Prepare/{runName}/{JsonHelper.ToJsonTime(start)}/{JsonHelper.ToJsonTime(end)}/{step}/{inputTimeStep}";
 
 		TraceSource.TraceInformation(ICMResources.CallWebApi.FormatInvariantCulture(request));
 		return QueryApiGet<string>(request);

@@ -285,7 +285,7 @@ namespace FendaVia.Influx.ICM.Execution
 
             // For a pump, a pump state rule becomes a flow rule with value 0 over the same period
             // and priority. It then groups with the other flow rules and takes the PID flow path,
-            // unless the link is a pump, where line 214 catches it first.
+            // unless the link is a pump, where GetRtcInputFromControlRule catches it first.
             var controlRulesByType = controlRules.Select(r => r.GetType() == typeof(PumpStateControlRule) && link is Pump
                                                                ? new FlowControlRule(r.LinkId, new InfluxPeriodInterval(r.StartTime, r.EndTime), r.Priority, 0)
                                                                : r)

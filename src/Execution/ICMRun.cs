@@ -152,8 +152,8 @@ namespace FendaVia.Influx.ICM.Execution
         internal void PrepareAndSendInputs(IInfluxTaskExecutionContext context, TaskProgress progress, string sessionIdentifier)
         {
             var api = context.ServiceProvider.GetService<IICMWebApi>();
-            var nodeFlowSamples = this.ConverterToObjectSample(this.model.InjectionNodesFlows, InputType.IwQTM);
-            var nodeElevationSamples = this.ConverterToObjectSample(this.model.InjectionNodesLevels, InputType.IwZTM);
+            var nodeFlowSamples = this.ConvertToObjectSample(this.model.InjectionNodesFlows, InputType.IwQTM);
+            var nodeElevationSamples = this.ConvertToObjectSample(this.model.InjectionNodesLevels, InputType.IwZTM);
             var rainfallInputs = this.InitializeRainInput(context.EntityStore);
 
             // Flows, levels and rainfall are combined into one sequence so batches can mix input
@@ -256,11 +256,11 @@ namespace FendaVia.Influx.ICM.Execution
 
             foreach (var catchment in catchments)
             {
-                var raintimeserie = this.GetRaintTimeSerieDependingOnNetRainFlag(catchment);
+                var rainTimeSerie = this.GetRainTimeSerieDependingOnNetRainFlag(catchment);
 
                 // A catchment without the selected series is skipped with a warning. This does not
                 // fail the run unless every catchment is skipped.
-                if (raintimeserie == null)
+                if (rainTimeSerie == null)
                 {
                     TraceSource.TraceWarning(ICMResources.NoRainInputFound.FormatInvariantCulture(catchment.Name));
                     continue;
@@ -274,7 +274,7 @@ namespace FendaVia.Influx.ICM.Execution
 
                 // Invalid and missing points are dropped, so the series sent may have gaps. The
                 // samples are passed on without being scaled.
-                rainfall.Samples = raintimeserie.GetBestDataSamples(this.startTime, this.endTime, false)
+                rainfall.Samples = rainTimeSerie.GetBestDataSamples(this.startTime, this.endTime, false)
                                                 .Where(e => e.IsValidAndNotMissing())
                                                 .Select(p => new Sample
                                                 {
@@ -295,7 +295,7 @@ namespace FendaVia.Influx.ICM.Execution
             return rainfallInputs.ToArray();
         }
 
-        private Em2s.TimeSeries.ScalarTimeSeries GetRaintTimeSerieDependingOnNetRainFlag(Catchment catchment)
+        private Em2s.TimeSeries.ScalarTimeSeries GetRainTimeSerieDependingOnNetRainFlag(Catchment catchment)
         {
             // UseNetRain selects which attached series is read: "NetRain" when set, "Raw Rain"
             // otherwise.
@@ -379,7 +379,7 @@ namespace FendaVia.Influx.ICM.Execution
             return sessionIdentifier;
         }
 
-        private ObjectSample[] ConverterToObjectSample(System.Collections.ObjectModel.Collection<ICMInjectionNode> injectionNodes, InputType inputFileType)
+        private ObjectSample[] ConvertToObjectSample(System.Collections.ObjectModel.Collection<ICMInjectionNode> injectionNodes, InputType inputFileType)
         {
             var objectSamples = new List<ObjectSample>();
             var queryInput = new ModelInputDataQuery(this.startTime, this.endTime, this.model.InputTimeStep, false);
@@ -398,8 +398,7 @@ namespace FendaVia.Influx.ICM.Execution
                     CodeIW = inputFileType,
                 };
 
-                var samples = new List<Sample>();
-                samples = node.GetScalarDataSamples(queryInput)
+                var samples = node.GetScalarDataSamples(queryInput)
                     .Where(e => e.IsValidAndNotMissing())
                     .Select(p => new Sample()
                     {

@@ -61,39 +61,39 @@ namespace FendaVia.Influx.ICM.Execution
                     switch (result.ResultType)
                     {
                         case ICMResultType.DownStreamDepth:
-                            timeSerie = entity is ICMLink ? ((ICMLink)entity).DsDepthTimeSeries : null;
+                            timeSerie = (entity as ICMLink)?.DsDepthTimeSeries;
                             break;
 
                         case ICMResultType.UpstreamDepth:
-                            timeSerie = entity is ICMLink ? ((ICMLink) entity).UsDepthTimeSeries : null;
+                            timeSerie = (entity as ICMLink)?.UsDepthTimeSeries;
                             break;
 
                         case ICMResultType.DownstreamFlow:
-                            timeSerie = entity is ICMLink ? ((ICMLink)entity).DsFlowTimeSeries : null;
+                            timeSerie = (entity as ICMLink)?.DsFlowTimeSeries;
                             break;
 
                         case ICMResultType.UpstreamFlow:
-                            timeSerie = entity is ICMLink ? ((ICMLink)entity).UsFlowTimeSeries : null;
+                            timeSerie = (entity as ICMLink)?.UsFlowTimeSeries;
                             break;
 
                         case ICMResultType.UpstreamVelocity:
-                            timeSerie = entity is ICMLink ? ((ICMLink)entity).UsVelocityTimeSeries : null;
+                            timeSerie = (entity as ICMLink)?.UsVelocityTimeSeries;
                             break;
 
                         case ICMResultType.DownStreamVelocity:
-                            timeSerie = entity is ICMLink ? ((ICMLink)entity).DsVelocityTimeSeries : null;
+                            timeSerie = (entity as ICMLink)?.DsVelocityTimeSeries;
                             break;
 
                         case ICMResultType.DownStreamState:
-                            timeSerie = entity is ICMLink ? ((ICMLink)entity).SurchargeStateTimeSeries : null;
+                            timeSerie = (entity as ICMLink)?.SurchargeStateTimeSeries;
                             break;
 
                         case ICMResultType.ConduitVolume:
-                            timeSerie = entity is ICMLink ? ((ICMLink)entity).VolumeTimeSeries : null;
+                            timeSerie = (entity as ICMLink)?.VolumeTimeSeries;
                             break;
 
                         case ICMResultType.PumpState:
-                            timeSerie = entity is Pump ? ((Pump)entity).PumpStateTimeSeries : null;
+                            timeSerie = (entity as Pump)?.PumpStateTimeSeries;
                             break;
 
                         case ICMResultType.GatePosition:
@@ -101,32 +101,32 @@ namespace FendaVia.Influx.ICM.Execution
                             // IsSluice casts to ICMLink, so a non-link entity throws here.
                             if (IsSluice(entity))
                             {
-                                timeSerie = entity is Sluice ? ((Sluice)entity).GatePositionTimeSeries : null;
+                                timeSerie = (entity as Sluice)?.GatePositionTimeSeries;
                             }
                             else
                             {
-                                timeSerie = entity is Weir ? ((Weir)entity).GatePositionTimeSeries : null;
+                                timeSerie = (entity as Weir)?.GatePositionTimeSeries;
                             }
                             break;
 
                         case ICMResultType.Volume:
-                            timeSerie = entity is ICMNode ? ((ICMNode)entity).VolumeTimeSeries : null;
+                            timeSerie = (entity as ICMNode)?.VolumeTimeSeries;
                             break;
 
                         case ICMResultType.WaterLevel:
-                            timeSerie = entity is ICMNode ? ((ICMNode)entity).LevelTimeSeries : null;
+                            timeSerie = (entity as ICMNode)?.LevelTimeSeries;
                             break;
 
                         case ICMResultType.Inflow:
-                            timeSerie = entity is ICMNode ? ((ICMNode)entity).InflowTimeSeries : null;
+                            timeSerie = (entity as ICMNode)?.InflowTimeSeries;
                             break;
 
                         case ICMResultType.FloodDepth:
-                            timeSerie = entity is ICMNode ? ((ICMNode)entity).FloodDepthTimeSeries : null;
+                            timeSerie = (entity as ICMNode)?.FloodDepthTimeSeries;
                             break;
 
                         case ICMResultType.FloodVolume:
-                            timeSerie = entity is ICMNode ? ((ICMNode)entity).FloodVolumeTimeSeries : null;
+                            timeSerie = (entity as ICMNode)?.FloodVolumeTimeSeries;
                             break;
 
                         default:
