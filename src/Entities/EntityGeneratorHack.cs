@@ -4,7 +4,7 @@ namespace FendaVia.Influx.ICM.Entities
 	using FendaVia.Influx.ICM.Execution;
 	using System.Runtime.Serialization;
 
-	[DataContract(Name = "EntityGeneratorHack", Namespace = "http://schemas.fendavia.com/influx/icm/1.0.0")]
+	[DataContract(Name = "EntityGeneratorHack", Namespace = Consts.DataContractNamespace)]
 	public class EntityGeneratorHack
 	{
 		/// <summary>

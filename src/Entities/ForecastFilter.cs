@@ -6,7 +6,7 @@ namespace FendaVia.Influx.ICM.Entities
 	using System.Linq;
 	using System.Runtime.Serialization;
 
-	[DataContract(Namespace = "http://schemas.fendavia.com/influx/icm/1.0.0")]
+	[DataContract(Namespace = Consts.DataContractNamespace)]
 	[LocalizableDisplayName(typeof(ICMResources), "ForecastFilter")]
 	public class ForecastFilter : IValidatableObject
 	{

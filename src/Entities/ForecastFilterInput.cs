@@ -5,7 +5,7 @@ namespace FendaVia.Influx.ICM.Entities
 	using System;
 	using System.Runtime.Serialization;
 
-	[DataContract(Namespace = "http://schemas.fendavia.com/influx/icm/1.0.0")]
+	[DataContract(Namespace = Consts.DataContractNamespace)]
 	[LocalizableDisplayName(typeof(ICMResources), "ForecastFilter")]
 	public class ForecastFilterInput
 	{

@@ -6,7 +6,7 @@ namespace FendaVia.Influx.ICM.Entities
 	using System.Collections.Generic;
 	using System.Runtime.Serialization;
 
-	[DataContract(Namespace = "http://schemas.fendavia.com/influx/icm/1.0.0")]
+	[DataContract(Namespace = Consts.DataContractNamespace)]
 	[LocalizableDisplayName(typeof(ICMResources), "ICMInjection")]
 	public class ICMInjectionNode : ModelScalarInput, IValidatableObject
 	{

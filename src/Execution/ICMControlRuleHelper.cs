@@ -37,20 +37,20 @@ namespace FendaVia.Influx.ICM.Execution
                     return new FlowControlRule(
                         linkId,
                         interval,
-                        0,
+                        Consts.AquadvancedControlRulePriority,
                         value).WithControlRuleEntityId(controlRule.Id);
                 case DynamicRuleInputDepth _:
                     return new WaterLevelControlRule(
                         linkId,
                         interval,
-                        0,
+                        Consts.AquadvancedControlRulePriority,
                         value,
                         pid.Entity.UniqueIdentifier).WithControlRuleEntityId(controlRule.Id);
                 case DynamicInputTimeSeries _:
                     return new TimeControlRule(
                         linkId,
                         interval,
-                        0,
+                        Consts.AquadvancedControlRulePriority,
                         value).WithControlRuleEntityId(controlRule.Id);
                 default:
                     throw new NotSupportedException(StringHelper.FormatInvariantCulture(ICMResources.RTCRuleTypeNotSupported,
